@@ -1,0 +1,14 @@
+namespace RaltaNia.Properties
+{
+    [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
+    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.VisualStudio.Editors.SettingsDesigner.SettingsSingleFileGenerator", "16.8.1.0")]
+    internal sealed partial class Settings : global::System.Configuration.ApplicationSettingsBase
+    {
+        static Settings()
+        {
+            defaultInstance = (Settings)Synchronized(new Settings());
+        }
+
+        public static Settings Default { get { return defaultInstance; } }
+    }
+}
