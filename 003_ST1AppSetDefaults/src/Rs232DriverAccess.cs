@@ -10,6 +10,7 @@ namespace ST1AppSetDefaults
     /// </summary>
     internal class Rs232DriverAccess : Native
     {
+        private static readonly new IntPtr INVALID_HANDLE_VALUE = (IntPtr)Native.INVALID_HANDLE_VALUE;
         private IntPtr hRs232Driver;
         private bool open;
         internal Rs232DriverAccess()

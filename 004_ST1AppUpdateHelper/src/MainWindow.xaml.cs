@@ -83,7 +83,7 @@ namespace ST1AppUpdateHelper
                 }
                 else if (ToastNotificationManagerCompat.WasCurrentProcessToastActivated()) // If neither /clear nor /show was passed, was this a toast notification launch?
                 { // Open the update page of the device settings tool.
-                    string appDeviceSettingsPath = @"C:\Program Files\Example Vendor\ST1AppDeviceSettings.exe";
+                    string appDeviceSettingsPath = @"C:\Program Files\DorneBex\ST1AppDeviceSettings.exe";
                     Process.Start(new ProcessStartInfo { FileName = appDeviceSettingsPath, Arguments = "-update_page" });
                 }
             }

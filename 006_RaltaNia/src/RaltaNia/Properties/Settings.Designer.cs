@@ -4,6 +4,8 @@ namespace RaltaNia.Properties
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.VisualStudio.Editors.SettingsDesigner.SettingsSingleFileGenerator", "16.8.1.0")]
     internal sealed partial class Settings : global::System.Configuration.ApplicationSettingsBase
     {
+        private static Settings defaultInstance;
+
         static Settings()
         {
             defaultInstance = (Settings)Synchronized(new Settings());
