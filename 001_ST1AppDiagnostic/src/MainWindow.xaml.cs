@@ -66,7 +66,7 @@ namespace ST1AppDiagnostic
 
                 if(commandData.Equals(TOAST_ID_CAPACITY.ToString()))
                 {
-                    System.Diagnostics.Process.Start("https://vendor.example/batteryMesaPro");
+                    System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://vendor.example/batteryMesaPro") { UseShellExecute = true });
                 }
             };
 
