@@ -614,7 +614,7 @@ namespace ST1AppDeviceSettings.Models
                         return Translations.Translate(Translations.StringNone);
 
                     uint middle_bit = exp_id >> 2;
-                    uint low_two = exp_id & 0x1fc;
+                    uint low_two = exp_id & 0x03;
 
                     return middle_bit.ToString() + "." + low_two.ToString() + " (0x" + exp_id.ToString("X2") + ")";
                 }

@@ -7,14 +7,16 @@ namespace ST1AppDeviceSettings.Models
     /// <summary>
     /// This is one programmable-button action stored as the 3-byte registry value: function, then
     /// the two descriptor bytes, in that order. Equality for ContainsValue is field-by-field.
+    /// The first descriptor byte takes a consumer usage or a keyboard modifier, the second a key's
+    /// HID code or a helper action; an omitted byte is 0.
     /// </summary>
     struct ProgrammableButtonOption
     {
-        public ProgrammableButtonOption(byte fctn, byte rd0, byte rd1)
+        public ProgrammableButtonOption(byte fctn, byte rd0 = 0, byte hidCode = 0)
         {
             function = fctn;
             reportDescriptorInfo_0 = rd0;
-            reportDescriptorInfo_1 = rd1;
+            reportDescriptorInfo_1 = hidCode;
         }
         public byte function;
         public byte reportDescriptorInfo_0;
@@ -32,8 +34,8 @@ namespace ST1AppDeviceSettings.Models
         private const int KEYPAD_P_MAX = 8;
 
         // Registry paths and registry values
-        private const string REG_KEYPAD_CONFIG_PATH_SYSTEM = @"SOFTWARE\Juniper Systems\KeypadSystem";
-        private const string REG_KEYPAD_CONFIG_PATH_USER = @"SOFTWARE\Juniper Systems\KeypadUser";
+        private const string REG_KEYPAD_CONFIG_PATH_SYSTEM = @"SOFTWARE\DorneBex\KeypadSystem";
+        private const string REG_KEYPAD_CONFIG_PATH_USER = @"SOFTWARE\DorneBex\KeypadUser";
         private const string REG_KEYPAD_BUTTON_P = "Button_P";
         private const string REG_KEYPAD_BRIGHTNESS = "Brightness";
 

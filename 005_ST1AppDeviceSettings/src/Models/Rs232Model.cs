@@ -922,7 +922,7 @@ namespace ST1AppDeviceSettings.Models
                         _dockConfig = (byte)(_dockConfig & ~0x04);
                         break;
                     case PIN9.Track_DTR:
-                        _dockConfig = (byte)(_dockConfig | 0x02);
+                        _dockConfig = (byte)(_dockConfig & ~0x02);
                         _dockConfig = (byte)(_dockConfig | 0x04);
                         break;
                 }

@@ -118,7 +118,7 @@ namespace ST1AppDeviceSettings.Models
             }
 
             system32Folder = Path.Combine(windowsFolder, "System32");
-            sytaDortemsFolder = Path.Combine(programFiles, "Juniper Systems");
+            sytaDortemsFolder = Path.Combine(programFiles, "DorneBex");
 
             bakFileNames = new string[3];
             bakFileNames[BAK_INDEX_DEV_SETTINGS] = Path.Combine(sytaDortemsFolder, "ST1AppDeviceSettings.exe.bak");
@@ -135,7 +135,7 @@ namespace ST1AppDeviceSettings.Models
             int updateAvailable = 0;
             try
             {
-                using (RegistryKey rk = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Juniper Systems", false))
+                using (RegistryKey rk = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\DorneBex", false))
                 {
                     if (rk != null)
                     {
@@ -251,7 +251,7 @@ namespace ST1AppDeviceSettings.Models
             {
                 try
                 {
-                    using (RegistryKey rk = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Juniper Systems", false))
+                    using (RegistryKey rk = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\DorneBex", false))
                     {
                         if (rk != null)
                         {
@@ -391,7 +391,7 @@ namespace ST1AppDeviceSettings.Models
             string urlBase = UPDATE_URL_BASE;
             try
             {
-                using (RegistryKey rk = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Juniper Systems", false))
+                using (RegistryKey rk = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\DorneBex", false))
                 {
                     // If the key doesn't exist, just use defaults
                     if (rk != null)
@@ -438,7 +438,7 @@ namespace ST1AppDeviceSettings.Models
         {
             try
             {
-                using (RegistryKey rk = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Juniper Systems", true))
+                using (RegistryKey rk = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\DorneBex", true))
                 {
                     if (rk != null)
                     {
@@ -580,7 +580,7 @@ namespace ST1AppDeviceSettings.Models
                             }
                             else
                             {
-                                using (RegistryKey parentRk = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Juniper Systems", true))
+                                using (RegistryKey parentRk = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\DorneBex", true))
                                 {
                                     if (parentRk == null)
                                     {
@@ -1011,7 +1011,7 @@ namespace ST1AppDeviceSettings.Models
         {
             try
             {
-                RegistryKey rk = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Juniper Systems", false);
+                RegistryKey rk = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\DorneBex", false);
                 if (rk != null)
                 {
                     Object oUpdateFlags = rk.GetValue("UpdateFlags");
@@ -1054,7 +1054,7 @@ namespace ST1AppDeviceSettings.Models
                     string OSType = "MesaPro";
                     try
                     {
-                        using (RegistryKey rk = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Juniper Systems", false))
+                        using (RegistryKey rk = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\DorneBex", false))
                         {
                             if (rk != null)
                             {
@@ -1154,7 +1154,7 @@ namespace ST1AppDeviceSettings.Models
                         uint patchedBuildJDate = 0;
                         using (RegistryKey hklmKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
                         {
-                            using (RegistryKey rootKey = hklmKey.OpenSubKey(@"SOFTWARE\Juniper Systems"))
+                            using (RegistryKey rootKey = hklmKey.OpenSubKey(@"SOFTWARE\DorneBex"))
                             {
                                 if(rootKey != null)
                                 {
@@ -1367,7 +1367,7 @@ namespace ST1AppDeviceSettings.Models
                                 {
                                     using (RegistryKey subRk = rk.OpenSubKey(rkName))
                                     {
-                                        if (rk != null)
+                                        if (subRk != null)
                                         {
                                             object objDisplayName = subRk.GetValue("DisplayName");
                                             if ((null != objDisplayName) && typeof(string) == objDisplayName.GetType())
