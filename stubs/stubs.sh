@@ -28,6 +28,26 @@ if gcc -shared -fPIC -O2 -Wall -o "$ST1_STUBS_BIN/libst1stub.so" "$ST1_STUBS_DIR
     export MONO_CONFIG="$ST1_STUBS_BIN/mono-config"
     export ST1_STUB_STATE="${ST1_STUB_STATE:-$ST1_STUBS_BIN/state}"
     mkdir -p "$ST1_STUB_STATE"
+    # --- 002's run under mono-service: once it and stubs/UpdateServer are built, the update-server
+    # stand-in goes beside the exe and the exe config sends the server's URLs to it. Mono takes the
+    # first prefix that matches in the order written (so "http" would win): the list starts afresh.
+    ST1_SVC_BIN="$ST1_STUBS_DIR/../002_ST1SvcUpdateHelper/bin/Debug/net48"
+    ST1_SVC_SERVER="$ST1_STUBS_DIR/UpdateServer/bin/Debug/net48/UpdateServer.dll"
+    if [ -f "$ST1_SVC_BIN/ST1SvcUpdateHelper.exe" ] && [ -f "$ST1_SVC_SERVER" ]; then
+        cp "$ST1_SVC_SERVER" "$ST1_SVC_BIN/"
+        cat > "$ST1_SVC_BIN/ST1SvcUpdateHelper.exe.config" <<'ST1_SVC_CONFIG'
+<?xml version="1.0" encoding="utf-8"?>
+<configuration>
+  <system.net>
+    <webRequestModules>
+      <clear />
+      <add prefix="https://osupdates.example/" type="UpdateServer.FolderWebRequestCreate, UpdateServer" />
+    </webRequestModules>
+  </system.net>
+</configuration>
+ST1_SVC_CONFIG
+    fi
+    # --- end of 002's part
 else
     echo "stubs.sh: building the stand-in library failed" >&2
     false
