@@ -104,6 +104,21 @@ namespace ST1AppSetDefaults
                 log.LogMessage("Exception updating RS232 settings");
             }
 
+            // Set misc settings
+            try
+            {
+                Misc misc = new Misc(log);
+                if (false == misc.SetMiscDefaults(ds.settings.Misc))
+                {
+                    exitCode |= ERROR_UPDATING_MISC;
+                }
+            }
+            catch
+            {
+                exitCode |= EXCEPTION_UPDATING_MISC;
+                log.LogMessage("Exception updating misc settings");
+            }
+
             // Set Update settings
             try
             {

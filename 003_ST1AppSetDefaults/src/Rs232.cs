@@ -45,7 +45,7 @@ namespace ST1AppSetDefaults
             _builtinConfig = (rs232Settings.RS232Port == true) ? (byte)(_builtinConfig | 0x01) : (byte)(_builtinConfig & ~0x01);
 
             //enable/disable rs232 signals during sleep
-            _builtinConfig = (rs232Settings.RS232SignalsEnabledDuringDeviceSleep == true) ? (byte)(_builtinConfig | 0x10) : (byte)(_builtinConfig & ~0x10);
+            _builtinConfig = (rs232Settings.RS232SignalsEnabledDuringDeviceSleep == true) ? (byte)(_builtinConfig & ~0x10) : (byte)(_builtinConfig | 0x10);
 
             //enable/disable power supply during sleep
             _builtinConfig = (rs232Settings.DisablePowerSupplyDuringDeviceSleep == true) ? (byte)(_builtinConfig | 0x08) : (byte)(_builtinConfig & ~0x08);
