@@ -13,8 +13,8 @@ namespace ST1AppDiagnostic
         private EventWaitHandle eventWaitHandle;
 
         /// <summary>
-        /// Only the first launch keeps running and shows MainWindow, which then gets its handle and
-        /// registers for device notifications; a later launch signals it and exits.
+        /// Only the first launch keeps running and starts MainWindow hidden, after it has its handle and
+        /// has registered for device notifications; a later launch signals it and exits.
         /// </summary>
         private void OnAppStartup(object sender, StartupEventArgs e)
         {
@@ -30,7 +30,11 @@ namespace ST1AppDiagnostic
                 })
                 { IsBackground = true }.Start();
 
-                new MainWindow().Show();
+                // The monitor runs in the background: the window is shown once so that its handle
+                // exists and device notifications are registered, then hidden.
+                var window = new MainWindow();
+                window.Show();
+                window.Hide();
             }
             else
             {

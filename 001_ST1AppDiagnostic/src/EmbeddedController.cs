@@ -130,13 +130,13 @@ namespace ST1AppDiagnostic
         public bool PresentCharger { get { return GetPropertyBool(CHARGER_PRESENT); } }
 
         public bool PresentBattery1 { get { return GetPropertyBool(BATTERY_1_PRESENT); } }
-        public bool FullBattery1 { get { return GetPropertyUshort(BATTERY_1_REMAINING_CAPACITY) >= GetPropertyUshort(BATTERY_1_FULL_CAPACITY); } }
+        public bool FullBattery1 { get { return GetPropertyBool(BATTERY_1_PRESENT) && GetPropertyUshort(BATTERY_1_REMAINING_CAPACITY) >= GetPropertyUshort(BATTERY_1_FULL_CAPACITY); } }
         public ushort FullCapacityBattery1 { get { return GetPropertyUshort(BATTERY_1_FULL_CAPACITY); } }
         public bool OkToDischargeBattery1 { get { return GetPropertyBool(BATTERY_1_OK_TO_DISCHARGE); } }
         public short TemperatureBattery1 { get { return GetPropertyShort(BATTERY_1_TEMPERATURE); } }
 
         public bool PresentBattery2 { get { return GetPropertyBool(BATTERY_2_PRESENT); } }
-        public bool FullBattery2 { get { return GetPropertyUshort(BATTERY_2_REMAINING_CAPACITY) >= GetPropertyUshort(BATTERY_2_FULL_CAPACITY); } }
+        public bool FullBattery2 { get { return GetPropertyBool(BATTERY_2_PRESENT) && GetPropertyUshort(BATTERY_2_REMAINING_CAPACITY) >= GetPropertyUshort(BATTERY_2_FULL_CAPACITY); } }
         public ushort FullCapacityBattery2 { get { return GetPropertyUshort(BATTERY_2_FULL_CAPACITY); } }
         public bool OkToDischargeBattery2 { get { return GetPropertyBool(BATTERY_2_OK_TO_DISCHARGE); } }
         public short TemperatureBattery2 { get { return GetPropertyShort(BATTERY_2_TEMPERATURE); } }

@@ -43,7 +43,7 @@ namespace ST1AppDiagnostic
 
         private void buttonLearn_Click(object sender, RoutedEventArgs e)
         {
-            Process.Start(new ProcessStartInfo("https://vendor.example/usbcChargerMesaPro") { UseShellExecute = true });
+            Process.Start(new ProcessStartInfo("https://vendor.example/usbcCharger") { UseShellExecute = true });
         }
     }
 }
