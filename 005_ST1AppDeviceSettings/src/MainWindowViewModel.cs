@@ -50,7 +50,8 @@ namespace ST1AppDeviceSettings
             // The update page refreshes the About and Touchscreen pages after an update.
             UpdateView = new Update(args, AboutView, TouchscreenView);
 
-            if (args.Contains(UpdateModel.RESTART_FOR_UPDATES) || args.Contains(UpdateModel.RESTART_TO_UPDATE_PAGE))
+            if (args.Contains(UpdateModel.RESTART_FOR_UPDATES) || args.Contains(UpdateModel.RESTART_TO_UPDATE_PAGE) ||
+                args.Contains(UpdateModel.RESTART_SET_CHECK_FOR_UPDATES_ON) || args.Contains(UpdateModel.RESTART_SET_CHECK_FOR_UPDATES_OFF))
             {
                 _selectedPage = UpdateView;
             }

@@ -6,7 +6,8 @@ namespace ST1AppDeviceSettings
     internal enum ServiceFunctions
     {
         /// <summary>
-        /// Resets the service's last-checked time so that it checks for updates now.
+        /// Stamps the service's last-checked time (LastCheckedTicks) and restarts its timer at the
+        /// normal check frequency; it does not check for updates itself.
         /// </summary>
         CheckForUpdatesNow = 128
     }
