@@ -6,16 +6,16 @@ ST1_STUBS_DIR="$(cd "$(dirname "${BASH_SOURCE[0]:-$0}")" && pwd)"
 ST1_STUBS_BIN="$ST1_STUBS_DIR/native/bin"
 mkdir -p "$ST1_STUBS_BIN"
 if gcc -shared -fPIC -O2 -Wall -o "$ST1_STUBS_BIN/libst1stub.so" "$ST1_STUBS_DIR"/native/*.c; then
-    ST1_STUBS_DLLS="kernel32 setupapi advapi32 wtsapi32 userenv newdev shell32 ST1DllInfo ST1DllTouchscreen"
+    ST1_STUBS_DLLS="kernel32 setupapi advapi32 wtsapi32 userenv ST1DllInfo ST1DllTouchscreen"
     ST1_STUBS_MAPS=""
     for ST1_STUBS_DLL in $ST1_STUBS_DLLS; do
         ln -sf libst1stub.so "$ST1_STUBS_BIN/lib$ST1_STUBS_DLL.so"
-        # i: matches any case (Advapi32.dll, Newdev.dll, Shell32.dll).
+        # i: matches any case (Advapi32.dll).
         ST1_STUBS_MAPS="$ST1_STUBS_MAPS	<dllmap dll=\"i:$ST1_STUBS_DLL.dll\" target=\"lib$ST1_STUBS_DLL.so\"/>
 "
     done
-    # Imports written as absolute Windows paths (006).
-    for ST1_STUBS_DLL in ST1DllInfo ST1DllTouchscreen; do
+    # Imports written as absolute Windows paths (005's and 006's ST1DllTouchscreen imports).
+    for ST1_STUBS_DLL in ST1DllTouchscreen; do
         ST1_STUBS_MAPS="$ST1_STUBS_MAPS	<dllmap dll=\"i:C:\\Windows\\System32\\$ST1_STUBS_DLL.dll\" target=\"lib$ST1_STUBS_DLL.so\"/>
 "
     done

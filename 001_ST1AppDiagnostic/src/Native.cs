@@ -91,7 +91,6 @@ namespace ST1AppDiagnostic
 
         internal const uint DIGCF_PRESENT = 0x02;
         internal const uint DIGCF_DEVICEINTERFACE = 0x10;
-        internal const uint DIGCF_ALLCLASSES = 0x04;
 
         internal static IntPtr OpenDriver(String DriverGuid)
         {

@@ -136,20 +136,10 @@ namespace ST1AppDeviceSettings
 
         #region Page Visibility
 
-        private UInt16 _ecVersion;
-
         /// <summary>
         /// Raw EC version, stored by the About page when it reads it; 0 until then.
         /// </summary>
-        internal UInt16 EcVersion
-        {
-            get { return _ecVersion; }
-            set
-            {
-                _ecVersion = value;
-                OnPropertyChanged(nameof(EcVersion));
-            }
-        }
+        internal UInt16 EcVersion { get; set; }
 
         /// <summary>
         /// The Misc page drives the EC, so it is shown once the EC has reported its version.

@@ -7,8 +7,6 @@ namespace ST1AppDeviceSettings
 {
     internal class Native
     {
-        internal const uint FILE_ANY_ACCESS = 0;                               
-        internal const uint METHOD_BUFFERED = 0;                               
         internal const uint GENERIC_READ = 0x80000000;
         internal const uint GENERIC_WRITE = 0x40000000;
         internal const uint FILE_SHARE_READ = 0x00000001;
@@ -23,26 +21,11 @@ namespace ST1AppDeviceSettings
 
         // SELVELIA IO driver
         internal const string CLSID_STR_SELVELIA_IO = "{45e4c2db-cbfd-4275-8f5a-52279cc06a36}";
-        internal const uint SELVELIA_IO_DEVICE_TYPE = 0x9C59;
-
         internal const uint SELVELIA_IOCTL_GET_IO_ID = 0x9C592000;
-        internal const byte IO_ID_DEFAULT = 0;
-        internal const byte IO_ID_RS232 = 1;
-
         internal const uint SELVELIA_IOCTL_GET_RS232 = 0x9C592004;
         internal const uint SELVELIA_IOCTL_SET_RS232 = 0x9C592008;
-        internal const byte RS232_ENABLE_POD = 0x01;
-        internal const byte RS232_ENABLE_RI_POWER = 0x02;
-        internal const byte RS232_RI_POWER_TRACK_DTR = 0x04;
-        internal const byte RS232_RI_POWER_TRACK_SLEEP = 0x08;
-        internal const byte RS232_XVR_TRACK_SLEEP = 0x10;
-
         internal const uint SELVELIA_IOCTL_GET_VOLTAGE = 0x9C59200C;
         internal const uint SELVELIA_IOCTL_SET_VOLTAGE = 0x9C592010;
-        internal const uint VOLTAGE_MIN = 1000;
-        internal const uint VOLTAGE_5V = 5400;
-        internal const uint VOLTAGE_12V = 12400;
-        internal const uint VOLTAGE_MAX = 20470;
 
         // SELVELIA EC driver
         internal const string CLSID_STR_SELVELIA_EC = "{dc6812e1-17ff-44ca-9681-25eec4fc0bf5}";
@@ -512,8 +495,6 @@ namespace ST1AppDeviceSettings
         /// another zero.
         /// </summary>
         internal static DEVPROPKEY DEVPKEY_Device_HardwareIds = new DEVPROPKEY { fmtid = new Guid(2757502286u, 57116, 20221, 128, 32, 103, 209, 70, 168, 80, 224), pid = 3u };
-
-        internal const int ERROR_NO_MORE_ITEMS = 259;
 
         [DllImport("setupapi.dll", EntryPoint = "SetupDiEnumDeviceInfo", CharSet = CharSet.Unicode, SetLastError = true)]
         internal static extern bool SetupDiEnumDeviceInfo(IntPtr DeviceInfoSet, uint MemberIndex, ref SP_DEVINFO_DATA DeviceInfoData);

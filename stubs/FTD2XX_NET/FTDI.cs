@@ -33,8 +33,6 @@ namespace FTD2XX_NET
             public uint LocId;
             public string Description = "FT231X USB UART";
             public string ComPort = "";
-            /// <summary>Held open by another process: opening it fails.</summary>
-            public bool Busy;
             public byte Cbus0, Cbus1, Cbus2;
             public int EepromWrites;
             public int Cycles;
@@ -70,8 +68,6 @@ namespace FTD2XX_NET
                 Chip chip = Chips.FirstOrDefault(c => c.LocId == location);
                 if (chip == null)
                     return FT_STATUS.FT_DEVICE_NOT_FOUND;
-                if (chip.Busy)
-                    return FT_STATUS.FT_DEVICE_NOT_OPENED;
                 _open = chip;
             }
             return FT_STATUS.FT_OK;

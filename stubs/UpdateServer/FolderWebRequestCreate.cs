@@ -25,40 +25,23 @@ namespace UpdateServer
             _uri = uri;
         }
 
-        public override Uri RequestUri
-        {
-            get { return _uri; }
-        }
-
         public override WebResponse GetResponse()
         {
             string folder = Environment.GetEnvironmentVariable("ST1_UPDATE_SERVER") ?? "";
             string path = Path.Combine(folder, Uri.UnescapeDataString(_uri.AbsolutePath).TrimStart('/'));
             if (!File.Exists(path))
                 throw new WebException("The remote server returned an error: (404) Not Found.", WebExceptionStatus.ProtocolError);
-            return new FolderWebResponse(_uri, File.ReadAllBytes(path));
+            return new FolderWebResponse(File.ReadAllBytes(path));
         }
     }
 
     internal class FolderWebResponse : WebResponse
     {
-        private readonly Uri _uri;
         private readonly byte[] _data;
 
-        internal FolderWebResponse(Uri uri, byte[] data)
+        internal FolderWebResponse(byte[] data)
         {
-            _uri = uri;
             _data = data;
-        }
-
-        public override Uri ResponseUri
-        {
-            get { return _uri; }
-        }
-
-        public override long ContentLength
-        {
-            get { return _data.Length; }
         }
 
         public override Stream GetResponseStream()

@@ -150,18 +150,35 @@ namespace ST1SvcUpdateHelper.Tests
         }
 
         [Fact]
-        public void UpToDateEarlyManifestGoesOnToTheNormalPhaseWhichStopsAtWmiAndRetries()
+        public void UpToDateEarlyManifestFindsNothingAndGoesOnToTheNormalManifest()
         {
-            CheckSoonAgainst("current");
+            // Served from a copy of Manifests/current, so the normal manifest can be changed later.
+            string server = Path.Combine(dir, "server");
+            string manifests = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Manifests");
+            Directory.CreateDirectory(Path.Combine(server, "selvelia"));
+            foreach (string file in Directory.GetFiles(Path.Combine(manifests, "current", "selvelia")))
+                File.Copy(file, Path.Combine(server, "selvelia", Path.GetFileName(file)));
+            CheckSoonAgainst(server);
             object lastChecked = Value("LastCheckedTicks");
 
             service.Start();
             Thread.Sleep(3000);
 
-            // A failed check keeps LastCheckedTicks (only a finished check moves it) and finds nothing.
+            // The normal phase stops at WMI: a failed check keeps LastCheckedTicks (only a finished
+            // check moves it) and finds nothing.
             Assert.Null(Value("UpdateAvailable"));
             Assert.Equal(lastChecked, Value("LastCheckedTicks"));
-            Assert.False(File.Exists(State("processes")));
+
+            // Only after an early check that found nothing is the normal manifest read, and the
+            // out-of-date entry it now holds is found.
+            File.Copy(Path.Combine(manifests, "outdated", "selvelia", "ST1AppDeviceSettings.xml"), Path.Combine(server, "selvelia", "ST1update.xml"), true);
+            service.Halt();
+            CheckSoonAgainst(server);
+            service.Start();
+            for (int i = 0; i < 100 && Value("UpdateAvailable") == null; i++)
+                Thread.Sleep(100);
+
+            Assert.Equal(1, Value("UpdateAvailable"));
         }
 
         [Fact]

@@ -30,7 +30,6 @@ namespace ST1AppDeviceSettings.ViewModels
             worker = new BackgroundWorker();
             // The worker is passed to the model, whose native callback reports through it.
             worker.WorkerReportsProgress = true;
-            worker.WorkerSupportsCancellation = false;
             worker.DoWork += LoadProfile_DoWork;
             worker.RunWorkerCompleted += LoadProfile_RunWorkerCompleted;
             worker.ProgressChanged += LoadProfile_ProgressChanged;
@@ -84,17 +83,7 @@ namespace ST1AppDeviceSettings.ViewModels
             }
         }
 
-        internal Native.TouchProfileType _currentTouchProfileType;
-
-        internal Native.TouchProfileType CurrentTouchProfileType
-        {
-            get { return (_currentTouchProfileType); }
-            set
-            {
-                _currentTouchProfileType = value;
-                OnPropertyChanged("CurrentTouchProfileType");
-            }
-        }
+        internal Native.TouchProfileType CurrentTouchProfileType { get; set; }
 
         #endregion
 
