@@ -316,6 +316,7 @@ namespace ST1AppDiagnostic
                             {
                                 //Release charger required state
                                 this.ChargerRequired = false;
+                                this.ChargerRequiredRedo = false;
                                 this.ChargerRequiredCount = 0;
                                 // Any charger-required window still visible is closed first. A
                                 // fresh window then shows the "charger optional" message in its

@@ -592,7 +592,7 @@ namespace ST1SvcUpdateHelper
 
             // Failed checking for Updates; try again in period specified in 'RetryFrequencyInTicks' where the default is 30 minutes
             TimeSpan retryTime = new TimeSpan(this.RetryFrequencyInTicks);
-            this.timer.Change(retryTime, retryTime);
+            this.timer?.Change(retryTime, retryTime); // a lock or logoff during the check has disposed it
         }
 
         private void UpdateLastCheckedTicks()
@@ -626,8 +626,8 @@ namespace ST1SvcUpdateHelper
             // Reset remind us time
             TimeSpan remindTime = new TimeSpan(this.RemindFrequencyInTicks);
             // The remind interval replaces the current schedule whether or not a notification is
-            // shown below.
-            this.timer.Change(remindTime, remindTime);
+            // shown below. A lock or logoff during the check has disposed the timer.
+            this.timer?.Change(remindTime, remindTime);
 
             // Check to make sure updates aren't already in progress
             bool bUpdatesInProgress = false;

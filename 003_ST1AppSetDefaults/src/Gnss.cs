@@ -126,12 +126,14 @@ namespace ST1AppSetDefaults
 		internal MODULE_TYPE GetGNSSType()
 		{
 			string ModemDescription = "";
+			ManagementObjectSearcher Searcher = null;
+			ManagementObjectCollection Collection = null;
 			try
 			{
 				// Win32_POTSModem lists the modem interface. The last entry with Status "OK" wins
 				// the description.
-				ManagementObjectSearcher Searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_POTSModem");
-				ManagementObjectCollection Collection = Searcher.Get();
+				Searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_POTSModem");
+				Collection = Searcher.Get();
 				foreach (ManagementObject WmiObject in Collection)
 				{
 					if ((string)WmiObject["Status"] == "OK")
@@ -149,6 +151,11 @@ namespace ST1AppSetDefaults
 					return MODULE_TYPE.EM7411;
 			}
 			catch (Exception ex) { _ = ex; }
+			finally
+			{
+				Collection?.Dispose();
+				Searcher?.Dispose();
+			}
 			return MODULE_TYPE.None;
 		}
 

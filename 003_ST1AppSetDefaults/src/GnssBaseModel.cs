@@ -130,7 +130,7 @@ namespace ST1AppSetDefaults
 				}
 
 				// Loop until the query returns OK or a recognized error, or until "attemptCounter"-many reads
-				// came back empty. A line holding the requested value is kept as the reply.
+				// came back empty or with another line. A line holding the requested value is kept as the reply.
 				while (attemptCounter < 4)
 				{
 					str = ComReadLine();        // will likely end with a timeout
@@ -143,9 +143,9 @@ namespace ST1AppSetDefaults
 					{
 						reply = str;        // got what we wanted, keep it
 					}
-					else if (str == "")
+					else
 					{
-						Thread.Sleep(250);      // no response, wait a bit then retry
+						Thread.Sleep(250);      // no response or another line, wait a bit then retry
 						attemptCounter++;
 					}
 				}

@@ -229,8 +229,8 @@ namespace ST1AppSetDefaults
 		{
 			// Check for defaults
 			if (((_defaultGpsMask | _defaultGlonassMask | _defaultGalileoMask) != _nmeaSettings_NEW) ||
-				!_glonassEnabled_NEW ||
-				!_galileoEnabled_NEW)
+				_glonassEnabled_NEW != (_defaultGlonassMask != 0) ||
+				_galileoEnabled_NEW != (_defaultGalileoMask != 0))
 			{
 				return false;
 			}

@@ -99,6 +99,14 @@ namespace ST1AppSetDefaults
                         retVal = false;
                     }
                 }
+                else
+                {
+                    retVal = false;
+                }
+            }
+            else
+            {
+                retVal = false;
             }
             if (true == da.SetVoltage(_builtinVoltage))
             {
@@ -109,6 +117,14 @@ namespace ST1AppSetDefaults
                         retVal = false;
                     }
                 }
+                else
+                {
+                    retVal = false;
+                }
+            }
+            else
+            {
+                retVal = false;
             }
 
             da.CloseDriver();

@@ -303,11 +303,11 @@ namespace ST1AppDeviceSettings
             string toReturn = string.Empty;
             var xDocument = new XmlDocument();
 
-            // The language comes from CurrentCulture, not CurrentUICulture, and from its Parent.
+            // The language comes from CurrentUICulture, the display language, and from its Parent.
             // For a specific culture such as "de-DE" the parent is "de", so this gives "de". For a
             // neutral culture such as "de" the parent is the invariant culture, whose two-letter
             // name is "iv", so the switch falls to the default and English is used.
-            string siteUICulture = CultureInfo.CurrentCulture.Parent.TwoLetterISOLanguageName;
+            string siteUICulture = CultureInfo.CurrentUICulture.Parent.TwoLetterISOLanguageName;
             // Only the languages listed here have their own files. Any other language, including a
             // supported one that reaches this point under another two-letter code, shows English
             // text.

@@ -108,7 +108,7 @@ namespace ST1AppSetDefaults.Tests
     }
 
     /// <summary>
-    /// The three runs start together: each spends about 95 s in the GNSS retries, as WMI is not
+    /// The four runs start together: each spends about 95 s in the GNSS retries, as WMI is not
     /// there under Mono.
     /// </summary>
     public class SetDefaultsRuns : IDisposable
@@ -119,6 +119,7 @@ namespace ST1AppSetDefaults.Tests
         internal readonly SetDefaultsRun Custom;
         internal readonly SetDefaultsRun NoXml;
         internal readonly SetDefaultsRun Malformed;
+        internal readonly SetDefaultsRun Rejecting;
         private readonly string _root = Path.Combine(Path.GetTempPath(), "ST1AppSetDefaults.Tests", "runs", Guid.NewGuid().ToString("N"));
 
         public SetDefaultsRuns()
@@ -148,12 +149,22 @@ namespace ST1AppSetDefaults.Tests
                 .With("touch/loaded_type", "0").With("touch/loaded_version", "SFST07011")
                 .WithKey(KEY_EDGE_SWIPE).WithKey(KEY_VENDOR);
 
+            // A built-in port whose driver takes the config but rejects the pin-9 voltage.
+            Rejecting = new SetDefaultsRun(_root, "rejecting", null)
+                .With("io/id", "1").With("io/config", "0")
+                .With("touch/lcd_id", "7").With("touch/bundled_version", "12")
+                .With("touch/loaded_type", "0").With("touch/loaded_version", "SFST07012")
+                .WithKey(KEY_EDGE_SWIPE).WithKey(KEY_VENDOR);
+            Directory.CreateDirectory(Path.Combine(Rejecting.State, "io", "voltage"));
+
             Custom.Start();
             NoXml.Start();
             Malformed.Start();
+            Rejecting.Start();
             Custom.Wait();
             NoXml.Wait();
             Malformed.Wait();
+            Rejecting.Wait();
         }
 
         public void Dispose()
@@ -208,6 +219,15 @@ namespace ST1AppSetDefaults.Tests
             Assert.Equal(new byte[] { 10, 0x00, 0x01 }, run.HkcuBytes(KEYPAD_SYSTEM, "Button_P8"));   // toggle on-screen keyboard
             Assert.Null(run.Hkcu(KEYPAD_USER, "Brightness"));
             Assert.Equal("1", run.Hklm(SetDefaultsRuns.KEY_VENDOR, "CheckForUpdatesAutomatically"));
+        }
+
+        [Fact]
+        public void ARejectedRs232WriteShowsInTheExitCode()
+        {
+            SetDefaultsRun run = _runs.Rejecting;
+
+            Assert.Equal(Program.ERROR_UPDATING_RS232, run.ExitCode);
+            Assert.Equal("16", run.StateValue("io/config"));     // the config write itself went through
         }
 
         [Fact]

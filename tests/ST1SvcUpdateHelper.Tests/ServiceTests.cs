@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Reflection;
+using System.ServiceProcess;
 using System.Threading;
 using Microsoft.Win32;
 using UpdateServer;
@@ -22,6 +24,16 @@ namespace ST1SvcUpdateHelper.Tests
             public void Start() { OnStart(new string[0]); }
             public void Halt() { OnStop(); }
             public void Command(int command) { OnCustomCommand(command); }
+            public void Lock()
+            {
+                OnSessionChange((SessionChangeDescription)Activator.CreateInstance(typeof(SessionChangeDescription),
+                    BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { SessionChangeReason.SessionLock, 1 }, null));
+            }
+            /// <summary>The timer's callback, as a thread-pool thread runs it.</summary>
+            public void Tick()
+            {
+                typeof(ST1SvcUpdateHelper).GetMethod("CheckForUpdatesTimerCallback", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(this, new object[] { null });
+            }
         }
 
         private const string RUNS = "/tmp/ST1SvcUpdateHelper.Tests/runs";
@@ -179,6 +191,26 @@ namespace ST1SvcUpdateHelper.Tests
                 Thread.Sleep(100);
 
             Assert.Equal(1, Value("UpdateAvailable"));
+        }
+
+        [Fact]
+        public void ALockDuringACheckLetsTheCheckFinish()
+        {
+            // The lock disposes the timer while a callback that had already started is still
+            // checking: the failed check and the found update both end without the timer.
+            WriteState("session/console", "1");
+            SetValue("LastCheckedTicks", DateTime.UtcNow.Ticks, RegistryValueKind.QWord);
+            service.Start();
+            service.Lock();
+
+            CheckSoonAgainst("current");
+            service.Tick();
+            Assert.Null(Value("UpdateAvailable"));
+
+            CheckSoonAgainst("outdated");
+            service.Tick();
+            Assert.Equal(1, Value("UpdateAvailable"));
+            Assert.Single(WaitForLines("processes"));
         }
 
         [Fact]

@@ -78,12 +78,14 @@ namespace ST1AppDeviceSettings.Models
         /// <summary>
         /// Runs once on a background thread so the slow native, netsh and EC calls never block the
         /// UI. The timer is created only after the first gather, so Closing can run while timer is
-        /// still null.
+        /// still null; then no timer is started.
         /// </summary>
         private void AboutStartupThread()
         {
             GatherCellularInfo();
             GatherEcInfo();
+            if (bTimeToQuit)
+                return;
 
             timer = new System.Timers.Timer();
             timer.Elapsed += new ElapsedEventHandler(TimerTick);

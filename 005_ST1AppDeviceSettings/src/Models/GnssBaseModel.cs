@@ -183,9 +183,9 @@ namespace ST1AppDeviceSettings.Models
 						// This is the line we want
 						rslt = str;
 					}
-					else if (str == "")
+					else
 					{
-						// Maybe we've sent too many queries
+						// No answer or another line: maybe we've sent too many queries
 						Thread.Sleep(250);
 						nCount++;
 					}

@@ -225,8 +225,8 @@ namespace ST1AppDeviceSettings.Models
                     if (SendCommand(GPSNMEASENTENCE + "=" + _nmeaSettings_NEW.ToString("X")))
                     {
                         //enable constellations
-                        _glonassEnabled_NEW = ((_nmeaSettings_NEW & _defaultGlonassMask) != 0);
-                        _galileoEnabled_NEW = ((_nmeaSettings_NEW & _defaultGalileoMask) != 0);
+                        _glonassEnabled_NEW = ((_nmeaSettings_NEW & GLONASS_MASK) != 0);
+                        _galileoEnabled_NEW = ((_nmeaSettings_NEW & GALILEO_MASK) != 0);
 
                         // The first, third and fifth fields are always sent as 1, 0 and 0. Only
                         // the GLONASS and Galileo fields change with the request.
@@ -407,13 +407,13 @@ namespace ST1AppDeviceSettings.Models
 
         /// <summary>
         /// Default means the combined mask exactly equals the union of the three configured default
-        /// masks and both systems are enabled.
+        /// masks and each system is enabled exactly when its default mask has a sentence.
         /// </summary>
         public override bool AreGnssSettingsAtDefault()
         {
-            //in this case default value is that all constellations are enabled
+            //in this case a constellation is enabled when any of its default sentences is
             if (((_defaultGpsMask | _defaultGlonassMask | _defaultGalileoMask) != _nmeaSettings_NEW) || 
-                                (_glonassEnabled_NEW == false) || (_galileoEnabled_NEW == false))
+                                (_glonassEnabled_NEW != (_defaultGlonassMask != 0)) || (_galileoEnabled_NEW != (_defaultGalileoMask != 0)))
                 return false;
 
             return true;

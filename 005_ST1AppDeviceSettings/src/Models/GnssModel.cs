@@ -127,11 +127,13 @@ namespace ST1AppDeviceSettings.Models
         {
             // Any WMI failure is swallowed below, so a failed query also reports None.
             var devType = MODULE_TYPE.None;
+            ManagementObjectSearcher moSearch = null;
+            ManagementObjectCollection mObjCol = null;
             try
             {
-                var moSearch = new ManagementObjectSearcher(@"root\CIMV2",
+                moSearch = new ManagementObjectSearcher(@"root\CIMV2",
                     "SELECT * FROM Win32_POTSModem");
-                var mObjCol = moSearch.Get();
+                mObjCol = moSearch.Get();
                 // The first modem whose status is "OK" and whose description matches wins. Within
                 // one modem, the EM06 text is tested before the EM7411 text.
                 foreach (var md in mObjCol)
@@ -165,6 +167,11 @@ namespace ST1AppDeviceSettings.Models
             }
             catch // WMI query error
             {
+            }
+            finally
+            {
+                mObjCol?.Dispose();
+                moSearch?.Dispose();
             }
 
             return devType;

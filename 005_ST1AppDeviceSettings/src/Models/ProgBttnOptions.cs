@@ -13,7 +13,7 @@ namespace ST1AppDeviceSettings.Models
         private const byte BUTTON_FUNCTION_NOT_SET = 0x00;
         /// <summary>
         /// Keyboard entries take a modifier byte and a HID keyboard usage; modifier 0 sends the key
-        /// alone. Modifier values combine by bit, so 0xa is 8 plus 2, as used for the Ctrl-GUI-Up
+        /// alone. Modifier values combine by bit, so 0xa is 8 plus 2, as used for the Shift-GUI-Up
         /// Arrow entry.
         /// </summary>
         private const byte BUTTON_FUNCTION_KEYBOARD = 0x01;
@@ -56,17 +56,17 @@ namespace ST1AppDeviceSettings.Models
             { 3,  new ProgrammableButtonOption(BUTTON_FUNCTION_KEYBOARD,     hidCode: 0x28) }, // 2  Enter
             { 4,  new ProgrammableButtonOption(BUTTON_FUNCTION_ROTATED_ARROW, hidCode: 0x52) }, // 3  Up Arrow
             { 5,  new ProgrammableButtonOption(BUTTON_FUNCTION_ROTATED_ARROW, hidCode: 0x51) }, // 4  Down Arrow
-            { 6,  new ProgrammableButtonOption(BUTTON_FUNCTION_ROTATED_ARROW, hidCode: 0x50) }, // 5  Right Arrow
-            { 7,  new ProgrammableButtonOption(BUTTON_FUNCTION_ROTATED_ARROW, hidCode: 0x4f) }, // 6  Left Arrow
-            { 8,  new ProgrammableButtonOption(BUTTON_FUNCTION_USE_HELPER_QUEUE, hidCode: TOGGLE_ONSCREEN_KEYBOARD) }, // 7  Camera Button
+            { 6,  new ProgrammableButtonOption(BUTTON_FUNCTION_ROTATED_ARROW, hidCode: 0x50) }, // 5  Left Arrow
+            { 7,  new ProgrammableButtonOption(BUTTON_FUNCTION_ROTATED_ARROW, hidCode: 0x4f) }, // 6  Right Arrow
+            { 8,  new ProgrammableButtonOption(BUTTON_FUNCTION_USE_HELPER_QUEUE, hidCode: TOGGLE_ONSCREEN_KEYBOARD) }, // 7  Onscreen Keyboard
 
             { 9,  new ProgrammableButtonOption(BUTTON_FUNCTION_KEYBOARD, 0, 0x52) }, // 8  Up Arrow
             { 10, new ProgrammableButtonOption(BUTTON_FUNCTION_KEYBOARD, 0, 0x51) }, // 9  Down Arrow
-            { 11, new ProgrammableButtonOption(BUTTON_FUNCTION_KEYBOARD, 0, 0x50) }, // 10 Right Arrow
-            { 12, new ProgrammableButtonOption(BUTTON_FUNCTION_KEYBOARD, 0, 0x4f) }, // 11 Left Arrow
+            { 11, new ProgrammableButtonOption(BUTTON_FUNCTION_KEYBOARD, 0, 0x50) }, // 10 Left Arrow
+            { 12, new ProgrammableButtonOption(BUTTON_FUNCTION_KEYBOARD, 0, 0x4f) }, // 11 Right Arrow
             { 13, new ProgrammableButtonOption(BUTTON_FUNCTION_CONSUMER,    0x6f) }, // 12 Screen Brightness Up
             { 14, new ProgrammableButtonOption(BUTTON_FUNCTION_CONSUMER,    0x70) }, // 13 Screen Brightness Down
-            { 15, new ProgrammableButtonOption(BUTTON_FUNCTION_USE_HELPER_QUEUE, hidCode: CAMERA_BUTTON) }, // 14 Enable/Disable touch screen
+            { 15, new ProgrammableButtonOption(BUTTON_FUNCTION_USE_HELPER_QUEUE, hidCode: CAMERA_BUTTON) }, // 14 Camera Button
             { 16, new ProgrammableButtonOption(BUTTON_FUNCTION_KEYBOARD, hidCode: 0x29) }, // 15 Escape
 
             { 17, new ProgrammableButtonOption(BUTTON_FUNCTION_KEYBOARD, hidCode: 0x2a) }, // 16 Backspace
@@ -78,22 +78,22 @@ namespace ST1AppDeviceSettings.Models
             { 23, new ProgrammableButtonOption(BUTTON_FUNCTION_KEYBOARD, 4, 0x2b) }, // 22 ALT-Tab
             { 24, new ProgrammableButtonOption(BUTTON_FUNCTION_KEYBOARD, 8, 0x2b) }, // 23 GUI-TAB
 
-            { 25, new ProgrammableButtonOption(BUTTON_FUNCTION_KEYBOARD, 3, 0x29) }, // 24 CTRL-ESC
+            { 25, new ProgrammableButtonOption(BUTTON_FUNCTION_KEYBOARD, 3, 0x29) }, // 24 CTRL-SHIFT-ESC
             { 26, new ProgrammableButtonOption(BUTTON_FUNCTION_KEYBOARD, 5, 0x4c) }, // 25 CTRL-ALT-DEL
-            { 27, new ProgrammableButtonOption(BUTTON_FUNCTION_KEYBOARD, 4, 0x3d) }, // 26 ALT-F8
+            { 27, new ProgrammableButtonOption(BUTTON_FUNCTION_KEYBOARD, 4, 0x3d) }, // 26 ALT-F4
             { 28, new ProgrammableButtonOption(BUTTON_FUNCTION_KEYBOARD, 8, 0x1b) }, // 27 GUI-X
             { 29, new ProgrammableButtonOption(BUTTON_FUNCTION_KEYBOARD, 8, 0x08) }, // 28 GUI-E
             { 30, new ProgrammableButtonOption(BUTTON_FUNCTION_KEYBOARD, 8, 0x0f) }, // 29 GUI-L
-            { 31, new ProgrammableButtonOption(BUTTON_FUNCTION_KEYBOARD, 8, 0x12) }, // 30 GUI-Q
-            { 32, new ProgrammableButtonOption(BUTTON_FUNCTION_USE_HELPER_QUEUE, hidCode: TOGGLE_TOUCHSCREEN_ENDIS) }, // 31 Onscreen Keyboard
+            { 31, new ProgrammableButtonOption(BUTTON_FUNCTION_KEYBOARD, 8, 0x12) }, // 30 GUI-O
+            { 32, new ProgrammableButtonOption(BUTTON_FUNCTION_USE_HELPER_QUEUE, hidCode: TOGGLE_TOUCHSCREEN_ENDIS) }, // 31 Enable/Disable touch screen
 
             { 33, new ProgrammableButtonOption(BUTTON_FUNCTION_KEYBOARD, 8, 0x52) }, // 32 GUI-Up Arrow
             { 34, new ProgrammableButtonOption(BUTTON_FUNCTION_KEYBOARD, 8, 0x51) }, // 33 GUI-Down Arrow
             { 35, new ProgrammableButtonOption(BUTTON_FUNCTION_KEYBOARD, 8, 0x10) }, // 34 GUI-M
-            { 36, new ProgrammableButtonOption(BUTTON_FUNCTION_KEYBOARD, 8, 0x50) }, // 35 GUI-Right Arrow
-            { 37, new ProgrammableButtonOption(BUTTON_FUNCTION_KEYBOARD, 8, 0x4f) }, // 36 GUI-Left Arrow
+            { 36, new ProgrammableButtonOption(BUTTON_FUNCTION_KEYBOARD, 8, 0x50) }, // 35 GUI-Left Arrow
+            { 37, new ProgrammableButtonOption(BUTTON_FUNCTION_KEYBOARD, 8, 0x4f) }, // 36 GUI-Right Arrow
             { 38, new ProgrammableButtonOption(BUTTON_FUNCTION_KEYBOARD, 8, 0x07) }, // 37 GUI-D
-            { 39, new ProgrammableButtonOption(BUTTON_FUNCTION_KEYBOARD, 0xa, 0x52) }, // 38 CntrlGui-ArrowUp
+            { 39, new ProgrammableButtonOption(BUTTON_FUNCTION_KEYBOARD, 0xa, 0x52) }, // 38 SHIFT-GUI-Up Arrow
             { 40, new ProgrammableButtonOption(BUTTON_FUNCTION_KEYBOARD, 8, 0x0b) }, // 39 GUI-H
 
             { 41, new ProgrammableButtonOption(BUTTON_FUNCTION_KEYBOARD, 0, 0x3a) }, // 40 F1

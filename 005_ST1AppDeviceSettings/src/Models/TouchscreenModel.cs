@@ -108,9 +108,8 @@ namespace ST1AppDeviceSettings.Models
             try
             {
                 StringBuilder sbProfileVersion = new StringBuilder(12);
-                // Passes 0xff as the LCD id so the bundled resource is looked up by the default id
-                // rather than the id read from the display.
-                if (!Native.GetTouchProfileVersion(hTouchDriver, 0xff, type, sbProfileVersion, (uint)sbProfileVersion.Capacity))
+                // Passes the display's LCD id, or 0xff when it could not be read.
+                if (!Native.GetTouchProfileVersion(hTouchDriver, lcdId, type, sbProfileVersion, (uint)sbProfileVersion.Capacity))
                 {
                     return "";
                 }

@@ -1911,6 +1911,8 @@ namespace ST1AppDeviceSettings.Models
                 }
                 catch (Exception ex)
                 {
+                    // An unreadable version is treated as out of date, as corrupt version strings are
+                    bUpdateNeeded = true;
                     LogMessage("Failed to read version of DefaultSettings.xml: " + ex.Message);
                 }
             }
@@ -3270,11 +3272,8 @@ namespace ST1AppDeviceSettings.Models
                 if (bUninstall)
                 {
                     LogMessage("Uninstalling SELVELIA Update Helper Service");
-                    if (Native.DeleteService(schService))
-                    {
-                        bRetVal = true;
-                    }
-                    else
+                    // A failed stop above stays reported.
+                    if (!Native.DeleteService(schService))
                     {
                         LogMessage("Error " + Marshal.GetLastWin32Error().ToString() + " uninstalling SELVELIA Update Helper Service");
                         bRetVal = false;
@@ -3347,7 +3346,7 @@ namespace ST1AppDeviceSettings.Models
                                                   null,
                                                   null);
 
-                bRetVal = true;
+                bRetVal = IntPtr.Zero != schService;
             }
             catch (Exception ex)
             {

@@ -85,10 +85,10 @@ namespace ST1AppDeviceSettings.ViewModels
                 return _resetModemButtonClicked ?? (_resetModemButtonClicked = new RelayCommand(
                     x =>
                     {
-                        // RunWorkerAsync throws if the worker is already busy. A second click
-                        // during a reset relies on the buttons being disabled while
-                        // bModemResetting is set.
-                        worker.RunWorkerAsync();
+                        // RunWorkerAsync throws if the worker is already busy: a second click
+                        // before the worker disables the buttons is ignored.
+                        if (!worker.IsBusy)
+                            worker.RunWorkerAsync();
                     }
                     ));
             }
