@@ -33,7 +33,7 @@ namespace ST1AppDiagnostic
         private const byte USBC_MOISTURE                 = 141; //  1 byte read
 
         private readonly object driverLock = new object();
-        private IntPtr hEcDriver = (IntPtr)(-1);
+        private IntPtr hEcDriver = (IntPtr)INVALID_HANDLE_VALUE;
         private bool readFailed = false;
 
         // EC driver read; opens the driver when no handle is open
@@ -43,10 +43,10 @@ namespace ST1AppDiagnostic
             {
                 bool succ = false;
 
-                if (IntPtr.Zero == this.hEcDriver || -1 == this.hEcDriver.ToInt64())
+                if (IntPtr.Zero == this.hEcDriver || INVALID_HANDLE_VALUE == this.hEcDriver.ToInt64())
                     this.hEcDriver = OpenDriver(CLSID_STR_SELVELIA_EC);
 
-                if (IntPtr.Zero != this.hEcDriver && -1 != this.hEcDriver.ToInt64())
+                if (IntPtr.Zero != this.hEcDriver && INVALID_HANDLE_VALUE != this.hEcDriver.ToInt64())
                 {
                     byte tempAddress = address;
                     UInt16 value = 0;
@@ -119,10 +119,10 @@ namespace ST1AppDiagnostic
         {
             lock (this.driverLock)
             {
-                if (this.hEcDriver != (IntPtr)(-1))
+                if (this.hEcDriver != (IntPtr)INVALID_HANDLE_VALUE)
                 {
                     CloseHandle(this.hEcDriver);
-                    this.hEcDriver = (IntPtr)(-1);
+                    this.hEcDriver = (IntPtr)INVALID_HANDLE_VALUE;
                 }
             }
         }
