@@ -81,13 +81,13 @@ namespace ST1AppDiagnostic
                 {
                     if (key != null)
                     {
-                        object o1 = key.GetValue("DisableRudeChargerMessage");
-                        object o2 = key.GetValue("DisableRudeTemperatureMessage");
-                        object o3 = key.GetValue("DisablePoliteNotification");
+                        object rudeChargerValue = key.GetValue("DisableRudeChargerMessage");
+                        object rudeTemperatureValue = key.GetValue("DisableRudeTemperatureMessage");
+                        object notificationValue = key.GetValue("DisablePoliteNotification");
 
-                        if (o1 != null) { this.DisableRudeChargerMessage = Convert.ToBoolean(o1); }
-                        if (o2 != null) { this.DisableRudeTemperatureMessage = Convert.ToBoolean(o2); }
-                        if (o3 != null) { this.DisableNotification = Convert.ToBoolean(o3); }
+                        if (rudeChargerValue != null) { this.DisableRudeChargerMessage = Convert.ToBoolean(rudeChargerValue); }
+                        if (rudeTemperatureValue != null) { this.DisableRudeTemperatureMessage = Convert.ToBoolean(rudeTemperatureValue); }
+                        if (notificationValue != null) { this.DisableNotification = Convert.ToBoolean(notificationValue); }
                     }
                 }
             }
