@@ -181,9 +181,7 @@ namespace ST1AppDiagnostic
         {
             if (msg == DeviceNotification.WM_DEVICECHANGE)
             {
-                int e = wparam.ToInt32();
-
-                switch (e)
+                switch (wparam.ToInt32())
                 {
                     case DeviceNotification.DBT_DEVICEARRIVAL:
                         // nothing to do
