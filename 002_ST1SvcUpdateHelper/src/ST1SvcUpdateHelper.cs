@@ -65,11 +65,11 @@ namespace ST1SvcUpdateHelper
         private const long MINIMUM_FREQUENCY_TICKS = 300000000; // 30 seconds minimum frequency
         private const bool DEFAULT_CheckForUpdatesAutomatically = true; 
         private long LastCheckedTicks = 0; // Read from the 'SOFTWARE\DorneBex' registry hive
-        private long UpdateFrequencyInTicks = 6048000000000; // 7 days (in ticks) Read from the 'SOFTWARE\DorneBex' registry hive
+        private long UpdateFrequencyInTicks = DEFAULT_UpdateFrequencyInTicks; // 7 days (in ticks) Read from the 'SOFTWARE\DorneBex' registry hive
         private const long DEFAULT_UpdateFrequencyInTicks = 6048000000000; 
-        private long RetryFrequencyInTicks = 18000000000; // 30 minutes (in ticks) Read from the 'SOFTWARE\DorneBex' registry hive
+        private long RetryFrequencyInTicks = DEFAULT_RetryFrequencyInTicks; // 30 minutes (in ticks) Read from the 'SOFTWARE\DorneBex' registry hive
         private const long DEFAULT_RetryFrequencyInTicks = 18000000000; 
-        private long RemindFrequencyInTicks = 864000000000; // 24 hours (in ticks) Read from the 'SOFTWARE\DorneBex' registry hive
+        private long RemindFrequencyInTicks = DEFAULT_RemindFrequencyInTicks; // 24 hours (in ticks) Read from the 'SOFTWARE\DorneBex' registry hive
         private const long DEFAULT_RemindFrequencyInTicks = 864000000000; 
         private bool RestartSierraGnssOnBoot; // Read from the 'SOFTWARE\DorneBex' registry hive
 
