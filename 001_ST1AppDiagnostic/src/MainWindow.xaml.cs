@@ -929,22 +929,22 @@ namespace ST1AppDiagnostic
             }
 
             //Determine expected operations for RPM
-            ushort TempPwm = 0;
+            ushort expectedPwm = 0;
             // The RPM is mapped to the PWM expected for it when it lies strictly within ±100 of
             // 4000, 5000 or 6000. For example, 4950 maps to 47. RPM outside these windows skips
             // the struggle check entirely.
-            if ((RPM_4K + RPM_TOLERANCE > this.FanRpm) && (RPM_4K - RPM_TOLERANCE < this.FanRpm)) { TempPwm = PWM_4K; }
-            else if ((RPM_5K + RPM_TOLERANCE > this.FanRpm) && (RPM_5K - RPM_TOLERANCE < this.FanRpm)) { TempPwm = PWM_5K; }
-            else if ((RPM_6K + RPM_TOLERANCE > this.FanRpm) && (RPM_6K - RPM_TOLERANCE < this.FanRpm)) { TempPwm = PWM_6K; }
+            if ((RPM_4K + RPM_TOLERANCE > this.FanRpm) && (RPM_4K - RPM_TOLERANCE < this.FanRpm)) { expectedPwm = PWM_4K; }
+            else if ((RPM_5K + RPM_TOLERANCE > this.FanRpm) && (RPM_5K - RPM_TOLERANCE < this.FanRpm)) { expectedPwm = PWM_5K; }
+            else if ((RPM_6K + RPM_TOLERANCE > this.FanRpm) && (RPM_6K - RPM_TOLERANCE < this.FanRpm)) { expectedPwm = PWM_6K; }
 
             //Check for Acceptable RPM
-            if (TempPwm != 0)
+            if (expectedPwm != 0)
             {
                 if (this.FanStruggling)
                 {
                     // Hysteresis on PWM: at 5000 rpm the fan counts as struggling above 67 (47+20)
                     // and recovers below 57 (47+10).
-                    if ((TempPwm + PWM_TOLERANCE / 2) > this.FanPwm)
+                    if ((expectedPwm + PWM_TOLERANCE / 2) > this.FanPwm)
                     {
                         this.FanStruggling = false;
                     }
@@ -952,7 +952,7 @@ namespace ST1AppDiagnostic
                 }
                 else
                 {
-                    if (!this.DisableNotification && (TempPwm + PWM_TOLERANCE) < this.FanPwm)
+                    if (!this.DisableNotification && (expectedPwm + PWM_TOLERANCE) < this.FanPwm)
                     {
                         this.FanStrugglingCount++;
                         if (this.FanStrugglingCount >= DEBOUNCE_COUNT)
