@@ -181,17 +181,17 @@ namespace ST1SvcUpdateHelper
                         continue;
 
                     // Reset the device
-                    Native.PropertyChangeParameters info2 = new Native.PropertyChangeParameters();
+                    Native.PropertyChangeParameters propChangeParams = new Native.PropertyChangeParameters();
                     // 8 is the size of SP_CLASSINSTALL_HEADER, which is two 32-bit fields.
                     // SetupAPI expects the header's own size here, not the size of the whole
                     // structure.
-                    info2.cbSize = (UInt32)8;
-                    info2.InstallFunction = DIF_PROPERTYCHANGE;
-                    info2.Scope = Native.Scopes.Global;
-                    info2.StateChange = Native.StateChangeAction.PropChange;
+                    propChangeParams.cbSize = 8;
+                    propChangeParams.InstallFunction = DIF_PROPERTYCHANGE;
+                    propChangeParams.Scope = Native.Scopes.Global;
+                    propChangeParams.StateChange = Native.StateChangeAction.PropChange;
                     // The last argument is the full structure size, while cbSize above holds only
                     // the header size. Both values are required by SetupDiSetClassInstallParams.
-                    if (!Native.SetupDiSetClassInstallParams(hDevInfo, ref info, ref info2, (UInt32)(Marshal.SizeOf(info2))))
+                    if (!Native.SetupDiSetClassInstallParams(hDevInfo, ref info, ref propChangeParams, (UInt32)(Marshal.SizeOf(propChangeParams))))
                         break;
 
                     if (Native.SetupDiCallClassInstaller(DIF_PROPERTYCHANGE, hDevInfo, ref info))
