@@ -1068,11 +1068,11 @@ namespace ST1SvcUpdateHelper
                             String imageFilePrefix = "MesaPro";
                             try
                             {
-                                using (RegistryKey sysRestRegKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\DorneBex", false))
+                                using (RegistryKey localMachineKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\DorneBex", false))
                                 {
-                                    if (null != sysRestRegKey)
+                                    if (null != localMachineKey)
                                     {
-                                        Object key = sysRestRegKey.GetValue("OSType");
+                                        Object key = localMachineKey.GetValue("OSType");
                                         if (null != key && key.GetType() == typeof(string))
                                         {
                                             imageFilePrefix = (string)key;
@@ -1471,18 +1471,18 @@ namespace ST1SvcUpdateHelper
                 }
 
                 // Open the 64-bit registry view so a 32-bit process sees the same keys as 64-bit programs
-                RegistryKey hklmLocalKey = null;
+                RegistryKey baseKey = null;
                 RegistryKey openKey = null;
                 try // Try block to ensure the Dispose functions are called
                 {
                     // The 64-bit view keeps a 32-bit process from being redirected to WOW6432Node.
-                    hklmLocalKey = RegistryKey.OpenBaseKey(hive, RegistryView.Registry64);
-                    if (null == hklmLocalKey)
+                    baseKey = RegistryKey.OpenBaseKey(hive, RegistryView.Registry64);
+                    if (null == baseKey)
                         return false; // Failed to test
 
 
                     bool bRegFound = false;
-                    openKey = hklmLocalKey.OpenSubKey(key_name, false);
+                    openKey = baseKey.OpenSubKey(key_name, false);
                     if (openKey != null)
                     {
                         object key = openKey.GetValue(value_name);
@@ -1550,11 +1550,11 @@ namespace ST1SvcUpdateHelper
                         openKey = null;
                     }
 
-                    if (null != hklmLocalKey)
+                    if (null != baseKey)
                     {
-                        hklmLocalKey.Close();
-                        hklmLocalKey.Dispose();
-                        hklmLocalKey = null;
+                        baseKey.Close();
+                        baseKey.Dispose();
+                        baseKey = null;
                     }
                 }
 
