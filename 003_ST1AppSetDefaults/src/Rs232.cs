@@ -70,13 +70,13 @@ namespace ST1AppSetDefaults
                     _builtinVoltage = (uint)PIN9_VOLTAGE._12V;
                     break;                
                 
-                case (0+3)://3 TrackDTR/5V
+                case 3://3 TrackDTR/5V
                     _builtinConfig |= 0x02; //enable ri intersignal connection
                     _builtinConfig |= 0x04; //set DTR intersignal connect bit
                     _builtinVoltage = (uint)PIN9_VOLTAGE._5V;
                     break;
 
-                case (0+4)://4 TrackDTR/12V
+                case 4://4 TrackDTR/12V
                     _builtinConfig |= 0x02; //enable ri intersignal connection
                     _builtinConfig |= 0x04; //set DTR intersignal connect bit
                     _builtinVoltage = (uint)PIN9_VOLTAGE._12V;
