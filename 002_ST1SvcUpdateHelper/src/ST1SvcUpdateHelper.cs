@@ -857,13 +857,13 @@ namespace ST1SvcUpdateHelper
                                 }
                             }
 
-                            bool bOk = false;
+                            bool bInstallerUpdateNeeded = false;
                             if (found_display_version.Equals(""))// If the target application is not installed
                             {
                                 // With only_if_present set, a missing application is never
                                 // reported. Without it, a missing application needs an install.
                                 if (null == only_if_present) // Only install if required (as opposed to only if previously installed)
-                                    bOk = true; // Successfully checked that this is an applicable target
+                                    bInstallerUpdateNeeded = true; // Successfully checked that this is an applicable target
                             }
                             else // The target application is installed, so check if is an old (requires update) version
                             {
@@ -881,7 +881,7 @@ namespace ST1SvcUpdateHelper
                                             // against "1.9.5" is not an update, because 10 > 9.
                                             if (update > found) // Installed app version is lower than update version, so update is needed
                                             {
-                                                bOk = true;
+                                                bInstallerUpdateNeeded = true;
                                                 break;
                                             }
                                             else if (update < found) // Installed app version is higher than update version, so update is not needed
@@ -892,18 +892,18 @@ namespace ST1SvcUpdateHelper
                                         }
                                         else // A version section that isn't a number is reported as requiring an update
                                         {
-                                            bOk = true;
+                                            bInstallerUpdateNeeded = true;
                                             break;
                                         }
                                     }
                                 }
                                 else // Differently formatted versions are reported as requiring an update
                                 {
-                                    bOk = true;
+                                    bInstallerUpdateNeeded = true;
                                 }
                             }
 
-                            if (bOk)
+                            if (bInstallerUpdateNeeded)
                             {
                                 bUpdateNeeded = true;
                                 return true; // Successfully checked that description is an installer that needs to be updated
