@@ -972,7 +972,7 @@ namespace ST1SvcUpdateHelper
                                 // check.
                                 for (int iii=0; iii<parsedSystemBiosMinorVersion.Length; iii++)
                                 {
-                                    if ('0' > (char)parsedSystemBiosMinorVersion[iii] || '9' < (char)parsedSystemBiosMinorVersion[iii])
+                                    if ('0' > parsedSystemBiosMinorVersion[iii] || '9' < parsedSystemBiosMinorVersion[iii])
                                     {
                                         parsedSystemBiosMinorVersion = parsedSystemBiosMinorVersion.Substring(0, iii);
                                         break;
