@@ -997,9 +997,9 @@ namespace ST1SvcUpdateHelper
                         if (!model.Equals("SELVELIA-OS-Build")) // BIOS updates are not checked for the OS build tool model
                         {
                             xmlDoc.Load(this.updateUrlBase + model + "_BIOS.xml"); // Load BIOS update info for the model of the system
-                            XmlNodeList udpateInfo2 = xmlDoc.SelectNodes("root/data");
+                            XmlNodeList biosUpdateInfo = xmlDoc.SelectNodes("root/data");
                             {
-                                foreach (XmlNode xmlNode in udpateInfo2)
+                                foreach (XmlNode xmlNode in biosUpdateInfo)
                                 {
                                     String type = xmlNode.Attributes["type"].Value;
                                     String name = xmlNode.Attributes["name"].Value;
