@@ -903,24 +903,24 @@ namespace ST1AppDeviceSettings.Models
         {
             // A handle value of -1 marks the driver as not open; every call checks for it before
             // talking to the driver.
-            hExpIdDriver = new IntPtr(-1);
+            hExpIdDriver = new IntPtr(INVALID_HANDLE_VALUE);
         }
 
         internal bool OpenDriver()
         {
             hExpIdDriver = Native.OpenDriver(Native.CLSID_STR_SELVELIA_EXP);
 
-            return new IntPtr(-1) != hExpIdDriver;
+            return new IntPtr(INVALID_HANDLE_VALUE) != hExpIdDriver;
         }
 
         internal void CloseDriver()
         {
-            if (new IntPtr(-1) != hExpIdDriver)
+            if (new IntPtr(INVALID_HANDLE_VALUE) != hExpIdDriver)
             {
                 Native.CloseHandle(hExpIdDriver);
                 // The handle is reset after closing, so calling CloseDriver twice closes the
                 // handle only once.
-                hExpIdDriver = new IntPtr(-1);
+                hExpIdDriver = new IntPtr(INVALID_HANDLE_VALUE);
             }
         }
 
@@ -933,7 +933,7 @@ namespace ST1AppDeviceSettings.Models
             // EXPANSION_ID_INVALID can never be confused with a real ID.
             byte exp_id = 0; // we know it is one byte
 
-            if (new IntPtr(-1) == hExpIdDriver)
+            if (new IntPtr(INVALID_HANDLE_VALUE) == hExpIdDriver)
                 return Native.EXPANSION_ID_INVALID;
 
             if (!Native.DeviceIoControl(hExpIdDriver, Native.SELVELIA_EXP_IOCTL_GET_EXP_ID, 
@@ -953,7 +953,7 @@ namespace ST1AppDeviceSettings.Models
         {
             UInt32 x = 0;
 
-            if (new IntPtr(-1) == hExpIdDriver)
+            if (new IntPtr(INVALID_HANDLE_VALUE) == hExpIdDriver)
                 return false;
 
             return Native.DeviceIoControl(hExpIdDriver, Native.SELVELIA_EXP_IOCTL_POWER_BARCODE,

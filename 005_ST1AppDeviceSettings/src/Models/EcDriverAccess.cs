@@ -188,7 +188,7 @@ namespace ST1AppDeviceSettings.Models
 		{
 			// -1 marks "no handle" throughout this class; every accessor checks for it before
 			// touching the driver.
-			hEcDriver = (IntPtr)(-1);
+			hEcDriver = (IntPtr)INVALID_HANDLE_VALUE;
 		}
 
 		/// <summary>
@@ -200,7 +200,7 @@ namespace ST1AppDeviceSettings.Models
 			hEcDriver = OpenDriver(CLSID_STR_SELVELIA_EC);
 			// Only -1 is treated as failure here; a zero handle still sets connectedToDriver but
 			// is rejected later by ReadEcWord and WriteEcWord.
-			connectedToDriver = hEcDriver != (IntPtr)(-1);
+			connectedToDriver = hEcDriver != (IntPtr)INVALID_HANDLE_VALUE;
 			return connectedToDriver;
 		}
 
@@ -216,10 +216,10 @@ namespace ST1AppDeviceSettings.Models
 		internal void CloseDriver()
 		{
 			connectedToDriver = false;
-			if (hEcDriver != (IntPtr)(-1))
+			if (hEcDriver != (IntPtr)INVALID_HANDLE_VALUE)
 			{
 				CloseHandle(hEcDriver);
-				hEcDriver = (IntPtr)(-1);
+				hEcDriver = (IntPtr)INVALID_HANDLE_VALUE;
 			}
 		}
 
@@ -233,7 +233,7 @@ namespace ST1AppDeviceSettings.Models
 		{
 			// Without a driver the charger is reported present with volts = -1 so the caller can
 			// show an error rather than "not connected".
-			if (hEcDriver == (IntPtr)(-1))
+			if (hEcDriver == (IntPtr)INVALID_HANDLE_VALUE)
 			{
 				present = true;		// looks as if it is connected but the info is not provided to the consumer than an error has occured
 				volts = -1;			// no voltage is reported
@@ -263,7 +263,7 @@ namespace ST1AppDeviceSettings.Models
 		{
 			string statusMsg = "";
 			bool bShowLearn = false;
-			if (hEcDriver == (IntPtr)(-1))
+			if (hEcDriver == (IntPtr)INVALID_HANDLE_VALUE)
 			{
 				status = Translations.Translate(Translations.StringError);
 				learn = "";

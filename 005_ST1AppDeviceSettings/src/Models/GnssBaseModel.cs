@@ -50,7 +50,7 @@ namespace ST1AppDeviceSettings.Models
 		internal GnssBaseModel(GnssModel gm)
 		{
 			_gm = gm;
-			hComPort = (IntPtr)(-1);
+			hComPort = (IntPtr)Native.INVALID_HANDLE_VALUE;
 		}
 
 		/// <summary>
@@ -64,10 +64,10 @@ namespace ST1AppDeviceSettings.Models
 		// Close the opened COM port
 		public void CloseComPort()
 		{
-			if (hComPort != (IntPtr)(-1))
+			if (hComPort != (IntPtr)Native.INVALID_HANDLE_VALUE)
 			{
 				Native.CloseHandle(hComPort);
-				hComPort = (IntPtr)(-1);
+				hComPort = (IntPtr)Native.INVALID_HANDLE_VALUE;
 			}
 		}
 
@@ -90,7 +90,7 @@ namespace ST1AppDeviceSettings.Models
 				0,
 				IntPtr.Zero);
 
-			if (hComPort == (IntPtr)(-1))
+			if (hComPort == (IntPtr)Native.INVALID_HANDLE_VALUE)
 				return false; // can't connect
 
 			// Port connected, now do some setup
@@ -155,7 +155,7 @@ namespace ST1AppDeviceSettings.Models
 			string rslt = "";
 			int nCount = 0;
 
-			if (hComPort == (IntPtr)(-1))
+			if (hComPort == (IntPtr)Native.INVALID_HANDLE_VALUE)
 				return "";
 
 			try
@@ -203,7 +203,7 @@ namespace ST1AppDeviceSettings.Models
 			string str = "";
 			bool bStillReading = true;
 
-			if (hComPort == (IntPtr)(-1))
+			if (hComPort == (IntPtr)Native.INVALID_HANDLE_VALUE)
 				return "";
 
 			do

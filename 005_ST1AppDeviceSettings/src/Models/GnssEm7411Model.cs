@@ -158,7 +158,7 @@ namespace ST1AppDeviceSettings.Models
             bool gal = false;
 
             //see if we have a connection, otherwise return empty
-            if (hComPort == (IntPtr)(-1))
+            if (hComPort == (IntPtr)INVALID_HANDLE_VALUE)
                 return null;
 
             try

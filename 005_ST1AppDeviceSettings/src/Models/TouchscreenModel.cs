@@ -15,7 +15,7 @@ namespace ST1AppDeviceSettings.Models
         {
             // Set before the try so the finalizer sees the invalid handle if opening the driver
             // throws.
-            hTouchDriver = (IntPtr)(-1);
+            hTouchDriver = (IntPtr)Native.INVALID_HANDLE_VALUE;
 
             try
             {
@@ -24,7 +24,7 @@ namespace ST1AppDeviceSettings.Models
                 _tsvm = tsvm;
 
                 hTouchDriver = Native.GetTouchDriverHandle();
-                if ((IntPtr)(-1) == hTouchDriver)
+                if ((IntPtr)Native.INVALID_HANDLE_VALUE == hTouchDriver)
                 {
                     // Failure to find driver, disable buttons
                     _tsvm.TouchscreenInfoText = Translations.Translate(Translations.StringTouchscreenErrorGettingDriver);
@@ -95,10 +95,10 @@ namespace ST1AppDeviceSettings.Models
         /// </summary>
         ~TouchscreenModel()
         {
-            if ((IntPtr)(-1) != hTouchDriver)
+            if ((IntPtr)Native.INVALID_HANDLE_VALUE != hTouchDriver)
             {
                 Native.CloseTouchDriverHandle(hTouchDriver);
-                hTouchDriver = (IntPtr)(-1);
+                hTouchDriver = (IntPtr)Native.INVALID_HANDLE_VALUE;
             }
 
         }
