@@ -960,27 +960,27 @@ namespace ST1SvcUpdateHelper
                         // 2 and 7.
                         if (systemBiosVersionArray.Length >= 2 && Int32.TryParse(systemBiosVersionArray[0], out systemBiosMajorVersion))
                         {
-                            Int32 ii;
-                            if (Int32.TryParse(systemBiosVersionArray[1], out ii))
+                            Int32 parsedMinor;
+                            if (Int32.TryParse(systemBiosVersionArray[1], out parsedMinor))
                             {
-                                systemBiosMinorVersion = ii;
+                                systemBiosMinorVersion = parsedMinor;
                             } else // Old BIOS version numbers are of the format 2.03.19AUG2010, so we need to strip off the 'AUG2010' part and convert to int value 19 (as an example)
                             {
                                 string parsedSystemBiosMinorVersion = systemBiosVersionArray[1];
                                 // When the minor part isn't a plain number, the leading digits are
                                 // kept. "07A" gives 7, and a part with no leading digits fails the
                                 // check.
-                                for (int iii=0; iii<parsedSystemBiosMinorVersion.Length; iii++)
+                                for (int i=0; i<parsedSystemBiosMinorVersion.Length; i++)
                                 {
-                                    if ('0' > parsedSystemBiosMinorVersion[iii] || '9' < parsedSystemBiosMinorVersion[iii])
+                                    if ('0' > parsedSystemBiosMinorVersion[i] || '9' < parsedSystemBiosMinorVersion[i])
                                     {
-                                        parsedSystemBiosMinorVersion = parsedSystemBiosMinorVersion.Substring(0, iii);
+                                        parsedSystemBiosMinorVersion = parsedSystemBiosMinorVersion.Substring(0, i);
                                         break;
                                     }
                                 }
-                                if (Int32.TryParse(parsedSystemBiosMinorVersion, out ii))
+                                if (Int32.TryParse(parsedSystemBiosMinorVersion, out parsedMinor))
                                 {
-                                    systemBiosMinorVersion = ii;
+                                    systemBiosMinorVersion = parsedMinor;
                                 }
                                 else
                                 {
@@ -1007,14 +1007,14 @@ namespace ST1SvcUpdateHelper
                                     {
                                         {
                                             Int32 majorVersion = -1, minorVersion = -1;
-                                            Int32 ii, iii;
+                                            Int32 parsedMajor, parsedMinor;
                                             String[] versions = xmlNode.SelectSingleNode("version").InnerText.Split('.');
                                             // Exactly two integer parts are required. Anything
                                             // else returns false rather than skipping the entry.
-                                            if (versions.Length == 2 && Int32.TryParse(versions[0], out ii) && Int32.TryParse(versions[1], out iii))
+                                            if (versions.Length == 2 && Int32.TryParse(versions[0], out parsedMajor) && Int32.TryParse(versions[1], out parsedMinor))
                                             {
-                                                majorVersion = ii;
-                                                minorVersion = iii;
+                                                majorVersion = parsedMajor;
+                                                minorVersion = parsedMinor;
                                             }
                                             if (majorVersion < 0 || minorVersion < 0)
                                             {
@@ -1034,10 +1034,10 @@ namespace ST1SvcUpdateHelper
                                                     {
                                                         Int32 majorPrereqVersion = -1, minorPreqVersion = -1;
                                                         versions = prerequisiteNode.InnerText.Split('.');
-                                                        if (versions.Length == 2 && Int32.TryParse(versions[0], out ii) && Int32.TryParse(versions[1], out iii))
+                                                        if (versions.Length == 2 && Int32.TryParse(versions[0], out parsedMajor) && Int32.TryParse(versions[1], out parsedMinor))
                                                         {
-                                                            majorPrereqVersion = ii;
-                                                            minorPreqVersion = iii;
+                                                            majorPrereqVersion = parsedMajor;
+                                                            minorPreqVersion = parsedMinor;
                                                         }
                                                         if (majorPrereqVersion < 0 || minorPreqVersion < 0)
                                                         {
