@@ -285,7 +285,7 @@ namespace ST1AppDeviceSettings.Models
             {
                 PresentB1 = ec.PresentBattery1;
                 ChargeLevelB1 = ec.ChargeLevelBattery1;
-                TestTemperatureB1 = (short)ec.TestTemperatureBattery1;
+                TestTemperatureB1 = ec.TestTemperatureBattery1;
                 if (PresentB1)
                 {
                     LogLine("   Battery 1 = " + ((double)ChargeLevelB1 / 10.0).ToString("F1") + "%");
@@ -300,7 +300,7 @@ namespace ST1AppDeviceSettings.Models
             {
                 PresentB2 = ec.PresentBattery2;
                 ChargeLevelB2 = ec.ChargeLevelBattery2;
-                TestTemperatureB2 = (short)ec.TestTemperatureBattery2;
+                TestTemperatureB2 = ec.TestTemperatureBattery2;
                 if (PresentB2)
                 {
                     LogLine("   Battery 2 = " + ((double)ChargeLevelB2 / 10.0).ToString("F1") + "%");
@@ -408,7 +408,7 @@ namespace ST1AppDeviceSettings.Models
                 {
                     ec.TestTemperatureBattery1 = BATT_TEMP_MAX + 1;
                     Thread.Sleep(100);
-                    TestTemperatureB1 = (short)ec.TestTemperatureBattery1;
+                    TestTemperatureB1 = ec.TestTemperatureBattery1;
                     if ((BATT_TEMP_MAX + 1) == TestTemperatureB1)
                         break;
                 }
@@ -435,7 +435,7 @@ namespace ST1AppDeviceSettings.Models
                 {
                     ec.TestTemperatureBattery2 = BATT_TEMP_MAX + 1;
                     Thread.Sleep(100);
-                    TestTemperatureB2 = (short)ec.TestTemperatureBattery2;
+                    TestTemperatureB2 = ec.TestTemperatureBattery2;
                     if ((BATT_TEMP_MAX + 1) == TestTemperatureB2)
                         break;
                 }
@@ -481,7 +481,7 @@ namespace ST1AppDeviceSettings.Models
                 {
                     ec.TestTemperatureBattery1 = BATT_TEMP_COLD;
                     Thread.Sleep(100);
-                    TestTemperatureB1 = (short)ec.TestTemperatureBattery1;
+                    TestTemperatureB1 = ec.TestTemperatureBattery1;
                     if (BATT_TEMP_COLD == TestTemperatureB1)
                         break;
                 }
@@ -507,7 +507,7 @@ namespace ST1AppDeviceSettings.Models
                 {
                     ec.TestTemperatureBattery2 = BATT_TEMP_COLD;
                     Thread.Sleep(100);
-                    TestTemperatureB2 = (short)ec.TestTemperatureBattery2;
+                    TestTemperatureB2 = ec.TestTemperatureBattery2;
                     if (BATT_TEMP_COLD == TestTemperatureB2)
                         break;
                 }

@@ -20,7 +20,7 @@ namespace ST1AppDeviceSettings.Models
             try
             {
                 // Default state is invalid, reading resource will use lcdId 0xFF that must be accepted on all platforms
-                lcdId = (byte)0xff;
+                lcdId = 0xff;
                 _tsvm = tsvm;
 
                 hTouchDriver = Native.GetTouchDriverHandle();
@@ -138,7 +138,7 @@ namespace ST1AppDeviceSettings.Models
                 }
 
                 if (!fullVersionString.StartsWith(softLcdId1)) return -1;
-                if ((uint)(int)type > 5u) return -1;
+                if ((uint)type > 5u) return -1;
                 string versionPrefixForGivenType = Native.TOUCH_PROFILE_VERSION_PREFIX_BY_TYPE[(int)type];
                 // Expected layout is "S", a three-character type prefix, the two-digit LCD id,
                 // then a three-digit version. The type check above keeps the index within the six
