@@ -148,9 +148,7 @@ namespace ST1AppDeviceSettings.Models
 
                 // Reads characters 6-8 as the version number; a shorter or non-numeric string
                 // throws and is caught, giving -1.
-                int version = int.Parse(fullVersionString.Substring(6, 3));
-
-                return version;
+                return int.Parse(fullVersionString.Substring(6, 3));
             }
             catch (Exception)
             {
