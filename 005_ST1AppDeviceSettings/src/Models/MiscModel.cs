@@ -113,16 +113,16 @@ namespace ST1AppDeviceSettings.Models
                         if (!fFoundB1) key.SetValue(BATT1_TARGET, DEFAULT_PERCENTAGE, RegistryValueKind.DWord);
                         if (!fFoundB2) key.SetValue(BATT2_TARGET, DEFAULT_PERCENTAGE, RegistryValueKind.DWord);
 
-                        object value;
-                        value = key.GetValue(BATT1_TARGET, DEFAULT_PERCENTAGE);
-                        object value2;
-                        value2 = key.GetValue(BATT2_TARGET, DEFAULT_PERCENTAGE);
+                        object battery1Target;
+                        battery1Target = key.GetValue(BATT1_TARGET, DEFAULT_PERCENTAGE);
+                        object battery2Target;
+                        battery2Target = key.GetValue(BATT2_TARGET, DEFAULT_PERCENTAGE);
 
                         // Stored targets are whole percentages, but charge levels are kept in
                         // tenths of a percent (the log divides them by 10), so the target is
                         // scaled by 10. A stored 40 becomes 400, which is 40.0%.
-                        idealPercentageMinBattery1 = Convert.ToUInt32(value) * 10;
-                        idealPercentageMinBattery2 = Convert.ToUInt32(value2) * 10;
+                        idealPercentageMinBattery1 = Convert.ToUInt32(battery1Target) * 10;
+                        idealPercentageMinBattery2 = Convert.ToUInt32(battery2Target) * 10;
                     }
                 }
             }
@@ -1274,7 +1274,7 @@ namespace ST1AppDeviceSettings.Models
             Interlocked.Increment(ref burnThreadRunning);
             try
             {
-                ulong argh = 0;
+                ulong pass = 0;
                 // 8,388,608 ulongs is 64 MiB per thread, about 896 MiB across all 14. If the
                 // allocation fails, the catch still lets the running count be decremented.
                 ulong[] array = new ulong[8388608];
@@ -1286,12 +1286,12 @@ namespace ST1AppDeviceSettings.Models
                     // Writing and then re-checking the whole array keeps the loop from being
                     // optimised away; the comparison result itself does not matter.
                     for (ulong i = 0; i < (ulong)array.LongLength; i++)
-                        array[i] = argh;
+                        array[i] = pass;
                     Thread.Sleep(0);
                     for (ulong i = 0; i < (ulong)array.LongLength; i++)
-                        if (argh != array[i]) array[0]++;
+                        if (pass != array[i]) array[0]++;
                     Thread.Sleep(0);
-                    argh++;
+                    pass++;
                 }
             }
             catch { }
@@ -1303,18 +1303,18 @@ namespace ST1AppDeviceSettings.Models
             Interlocked.Increment(ref burnThreadRunning);
             try
             {
-                ulong argh = 0;
+                ulong pass = 0;
                 ulong[] array = new ulong[8388608];
                 Thread.CurrentThread.Priority = ThreadPriority.BelowNormal;
                 while (burnThreadWanted)
                 {
                     for (ulong i = 0; i < (ulong)array.LongLength; i++)
-                        array[i] = i + argh;
+                        array[i] = i + pass;
                     Thread.Sleep(0);
                     for (ulong i = 0; i < (ulong)array.LongLength; i++)
-                        if ((i + argh) != array[i]) array[0]++;
+                        if ((i + pass) != array[i]) array[0]++;
                     Thread.Sleep(0);
-                    argh++;
+                    pass++;
                 }
             }
             catch { }
