@@ -120,7 +120,7 @@ namespace ST1AppDeviceSettings.Models
             system32Folder = Path.Combine(windowsFolder, "System32");
             sytaDortemsFolder = Path.Combine(programFiles, "DorneBex");
 
-            bakFileNames = new string[3];
+            bakFileNames = new string[BAK_FILE_COUNT];
             bakFileNames[BAK_INDEX_DEV_SETTINGS] = Path.Combine(sytaDortemsFolder, "ST1AppDeviceSettings.exe.bak");
             bakFileNames[BAK_INDEX_TOUCH_DLL] = Path.Combine(system32Folder, "ST1DllTouchscreen.dll.bak");
             bakFileNames[BAK_INDEX_INFO_DLL_SYSTEM32] = Path.Combine(system32Folder, "ST1DllInfo.dll.bak");
