@@ -42,50 +42,50 @@ namespace ST1AppSetDefaults
             }
 
             //enable port
-            _builtinConfig = (rs232Settings.RS232Port == true) ? (byte)(_builtinConfig | 0x01) : (byte)(_builtinConfig & ~0x01);
+            _builtinConfig = (rs232Settings.RS232Port == true) ? (byte)(_builtinConfig | Native.RS232_ENABLE_POD) : (byte)(_builtinConfig & ~Native.RS232_ENABLE_POD);
 
             //enable/disable rs232 signals during sleep
-            _builtinConfig = (rs232Settings.RS232SignalsEnabledDuringDeviceSleep == true) ? (byte)(_builtinConfig & ~0x10) : (byte)(_builtinConfig | 0x10);
+            _builtinConfig = (rs232Settings.RS232SignalsEnabledDuringDeviceSleep == true) ? (byte)(_builtinConfig & ~Native.RS232_XVR_TRACK_SLEEP) : (byte)(_builtinConfig | Native.RS232_XVR_TRACK_SLEEP);
 
             //enable/disable power supply during sleep
-            _builtinConfig = (rs232Settings.DisablePowerSupplyDuringDeviceSleep == true) ? (byte)(_builtinConfig | 0x08) : (byte)(_builtinConfig & ~0x08);
+            _builtinConfig = (rs232Settings.DisablePowerSupplyDuringDeviceSleep == true) ? (byte)(_builtinConfig | Native.RS232_RI_POWER_TRACK_SLEEP) : (byte)(_builtinConfig & ~Native.RS232_RI_POWER_TRACK_SLEEP);
 
             //set pin9 function = ri (no state yet), power supply voltage
             switch (rs232Settings.ConfigurePin9AsInputOrPowerSupply)
             {
                 case (int)PIN9.Input:               //0x00 input
-                    _builtinConfig = (byte)(_builtinConfig & ~0x02); //clear rs232 ri intersignal enable bit
-                    _builtinConfig = (byte)(_builtinConfig & ~0x04); //clear DTR intersignal connect bit
+                    _builtinConfig = (byte)(_builtinConfig & ~Native.RS232_ENABLE_RI_POWER); //clear rs232 ri intersignal enable bit
+                    _builtinConfig = (byte)(_builtinConfig & ~Native.RS232_RI_POWER_TRACK_DTR); //clear DTR intersignal connect bit
                     break;
 
                 case (int)PIN9.RI_Power:            //0x01 RI power
-                    _builtinConfig |= 0x02; //enable ri intersignal connection
-                    _builtinConfig = (byte)(_builtinConfig & ~0x04); //clear DTR intersignal connect bit
+                    _builtinConfig |= Native.RS232_ENABLE_RI_POWER; //enable ri intersignal connection
+                    _builtinConfig = (byte)(_builtinConfig & ~Native.RS232_RI_POWER_TRACK_DTR); //clear DTR intersignal connect bit
                     _builtinVoltage = (uint)PIN9_VOLTAGE._5V;
                     break;
 
                 case (int)PIN9.Track_DTR:            //0x02 DTR
-                    _builtinConfig |= 0x02; //enable ri intersignal connection
-                    _builtinConfig = (byte)(_builtinConfig & ~0x04); //clear DTR intersignal connect bit
+                    _builtinConfig |= Native.RS232_ENABLE_RI_POWER; //enable ri intersignal connection
+                    _builtinConfig = (byte)(_builtinConfig & ~Native.RS232_RI_POWER_TRACK_DTR); //clear DTR intersignal connect bit
                     _builtinVoltage = (uint)PIN9_VOLTAGE._12V;
                     break;                
                 
                 case 3://3 TrackDTR/5V
-                    _builtinConfig |= 0x02; //enable ri intersignal connection
-                    _builtinConfig |= 0x04; //set DTR intersignal connect bit
+                    _builtinConfig |= Native.RS232_ENABLE_RI_POWER; //enable ri intersignal connection
+                    _builtinConfig |= Native.RS232_RI_POWER_TRACK_DTR; //set DTR intersignal connect bit
                     _builtinVoltage = (uint)PIN9_VOLTAGE._5V;
                     break;
 
                 case 4://4 TrackDTR/12V
-                    _builtinConfig |= 0x02; //enable ri intersignal connection
-                    _builtinConfig |= 0x04; //set DTR intersignal connect bit
+                    _builtinConfig |= Native.RS232_ENABLE_RI_POWER; //enable ri intersignal connection
+                    _builtinConfig |= Native.RS232_RI_POWER_TRACK_DTR; //set DTR intersignal connect bit
                     _builtinVoltage = (uint)PIN9_VOLTAGE._12V;
                     break;
 
                 default: //unexpected, disable ri intersignal and power supply
-                    _builtinConfig = (byte)(_builtinConfig & ~0x01); //clear rs232 enable port bit
-                    _builtinConfig = (byte)(_builtinConfig & ~0x02); //clear rs232 ri intersignal enable bit
-                    _builtinConfig = (byte)(_builtinConfig & ~0x04); //clear DTR intersignal connect bit
+                    _builtinConfig = (byte)(_builtinConfig & ~Native.RS232_ENABLE_POD); //clear rs232 enable port bit
+                    _builtinConfig = (byte)(_builtinConfig & ~Native.RS232_ENABLE_RI_POWER); //clear rs232 ri intersignal enable bit
+                    _builtinConfig = (byte)(_builtinConfig & ~Native.RS232_RI_POWER_TRACK_DTR); //clear DTR intersignal connect bit
                     break;
             }
 
@@ -143,7 +143,7 @@ namespace ST1AppSetDefaults
 
             if (da.GetIoId(out byte ioId))
             {
-                if (ioId == 1)
+                if (ioId == Native.IO_ID_RS232)
                 {
                     retVal = true;
                     if (!da.GetConfig(out _builtinConfigInHw)) //otherwise keep default config
