@@ -2893,9 +2893,8 @@ namespace ST1AppDeviceSettings.Models
 
                         string devName = driverXmlNode.SelectSingleNode("device_name").InnerText;
 
-                        // Cell types: 0 = none, 6 = Sierra, 29713 = Quectel
-                        if (devName.Contains(SIERRA) && ((cellType == 0) || (cellType == 6)) ||
-                            devName.Contains(QUECTEL) && ((cellType == 0) || (cellType == 29713)))
+                        if (devName.Contains(SIERRA) && ((cellType == NativeDllInfo.CELL_TYPE_NONE) || (cellType == NativeDllInfo.CELL_TYPE_QU)) ||
+                            devName.Contains(QUECTEL) && ((cellType == NativeDllInfo.CELL_TYPE_NONE) || (cellType == NativeDllInfo.CELL_TYPE_SW)))
                         {
                             XmlElement upvalue = xmlDoc.CreateElement("up_to_date");
                             upvalue.InnerText = "true";
