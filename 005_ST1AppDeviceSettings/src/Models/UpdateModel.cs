@@ -3028,15 +3028,15 @@ namespace ST1AppDeviceSettings.Models
                     return false;
                 }
 
-                using (RegistryKey hklmKey = RegistryKey.OpenBaseKey(hive, RegistryView.Registry64))
+                using (RegistryKey baseKey = RegistryKey.OpenBaseKey(hive, RegistryView.Registry64))
                 {
-                    if (hklmKey == null)
+                    if (baseKey == null)
                     {
                         LogMessage("Error opening base key (" + hive.ToString() + ") for " + xmlName);
                         return false;
                     }
 
-                    bool doUpdate = false;
+                    bool upToDate = false;
                     RegistryKey rk = null;
                     try
                     {
@@ -3046,7 +3046,7 @@ namespace ST1AppDeviceSettings.Models
                             bWrite = true;
                         }
 
-                        rk = hklmKey.OpenSubKey(path, bWrite);
+                        rk = baseKey.OpenSubKey(path, bWrite);
                         if (rk != null)
                         {
                             // Check for an exact match
@@ -3065,7 +3065,7 @@ namespace ST1AppDeviceSettings.Models
                                             uint robjVal = (uint) (Int32)regObj;
                                             if (rxmlVal.Equals(robjVal))
                                             {
-                                                doUpdate = true;
+                                                upToDate = true;
                                             }
                                             break;
 
@@ -3074,21 +3074,21 @@ namespace ST1AppDeviceSettings.Models
                                             ulong qobjVal = (ulong)(Int64)regObj;
                                             if (qxmlVal.Equals(qobjVal))
                                             {
-                                                doUpdate = true;
+                                                upToDate = true;
                                             }
                                             break;
 
                                         case RegistryValueKind.ExpandString:
                                             if (((string)regObj).Equals(Environment.ExpandEnvironmentVariables(xmlStr)))
                                             {
-                                                doUpdate = true;
+                                                upToDate = true;
                                             }
                                             break;
 
                                         case RegistryValueKind.String:
                                             if (((string)regObj).Equals(xmlStr))
                                             {
-                                                doUpdate = true;
+                                                upToDate = true;
                                             }
                                             break;
 
@@ -3104,7 +3104,7 @@ namespace ST1AppDeviceSettings.Models
                             }
                         }
 
-                        if (doUpdate)
+                        if (upToDate)
                         {
                             // Registry item exists and is up to date, no need to update it
                             LogMessage("Registry item " + xmlName + " is up to date");
@@ -3124,7 +3124,7 @@ namespace ST1AppDeviceSettings.Models
                             if (rk == null)
                             {
                                 // The key didn't exist, create it
-                                rk = hklmKey.CreateSubKey(path, true);
+                                rk = baseKey.CreateSubKey(path, true);
                                 if (rk == null)
                                 {
                                     LogMessage("Error creating subkey for " + xmlName);
