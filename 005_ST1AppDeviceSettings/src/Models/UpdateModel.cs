@@ -1040,8 +1040,8 @@ namespace ST1AppDeviceSettings.Models
             try
             {
                 XmlDocument xmlDoc = new XmlDocument();
-                XmlDocument xmlDoc2 = new XmlDocument();
-                XmlDocument xmlDoc3 = new XmlDocument();
+                XmlDocument osXmlDoc = new XmlDocument();
+                XmlDocument biosXmlDoc = new XmlDocument();
                 bool isMesaCore = false;
 
                 if (bEarlyUpdates)
@@ -1074,12 +1074,12 @@ namespace ST1AppDeviceSettings.Models
                     OSType = OSType.Replace(" ", "");
                     try
                     {
-                        xmlDoc2.Load(updateUrlBase + OSType + "_OS.xml");
+                        osXmlDoc.Load(updateUrlBase + OSType + "_OS.xml");
                     }
                     catch (WebException)
                     {
                         // Force MESA-PRO if the server doesn't have info specific to the OS Type
-                        xmlDoc2.Load(updateUrlBase + "MesaPro_OS.xml");
+                        osXmlDoc.Load(updateUrlBase + "MesaPro_OS.xml");
                     }
 
                     string productType = "MesaPro";
@@ -1110,7 +1110,7 @@ namespace ST1AppDeviceSettings.Models
                     }
                     else
                     {
-                        xmlDoc3.Load(updateUrlBase + productType + "_BIOS.xml");
+                        biosXmlDoc.Load(updateUrlBase + productType + "_BIOS.xml");
                     }
 
                     // ST1update.xml
@@ -1586,7 +1586,7 @@ namespace ST1AppDeviceSettings.Models
 
                     if (!isMesaCore)
                     {
-                        foreach (XmlNode xmlNode in xmlDoc3.SelectNodes(@"root/data"))
+                        foreach (XmlNode xmlNode in biosXmlDoc.SelectNodes(@"root/data"))
                         {
                             string type = xmlNode.Attributes["type"].Value;
                             string name = xmlNode.Attributes["name"].Value;
@@ -1690,7 +1690,7 @@ namespace ST1AppDeviceSettings.Models
                         }
                     }
 
-                    foreach (XmlNode xmlNode in xmlDoc2.SelectNodes(@"root/data"))
+                    foreach (XmlNode xmlNode in osXmlDoc.SelectNodes(@"root/data"))
                     {
                         string type = xmlNode.Attributes["type"].Value;
                         if (type.Equals("file"))
@@ -1874,9 +1874,9 @@ namespace ST1AppDeviceSettings.Models
             {
                 try
                 {
-                    XmlDocument jitsuXml = new XmlDocument();
-                    jitsuXml.Load(Path.Combine(destinationFolder, destinationFileName));
-                    XmlNode xn = jitsuXml.SelectSingleNode(xmlRootName);
+                    XmlDocument installedXml = new XmlDocument();
+                    installedXml.Load(Path.Combine(destinationFolder, destinationFileName));
+                    XmlNode xn = installedXml.SelectSingleNode(xmlRootName);
                     string[] curVersions = xn?.Attributes["version"].Value.Split('.');
                     string[] xmlVersions = xmlVersion.Split('.');
                     if (curVersions.Length != xmlVersions.Length || 4 != xmlVersions.Length)
