@@ -464,18 +464,18 @@ namespace ST1AppDeviceSettings.Models
         /// </summary>
         private bool SetBuiltinConfig(Rs232DriverAccess da)
         {
-            bool started = false;
+            bool success = false;
             if (da != null && da.IsOpen() && da.SetConfig(_builtinConfig) && da.GetConfig(out _builtinConfigInHw) && _builtinConfig == _builtinConfigInHw)
-                started = true;
-            return started;
+                success = true;
+            return success;
         }
 
         private bool SetBuiltinVoltage(Rs232DriverAccess da)
         {
-            bool started = false;
+            bool success = false;
             if (da != null && da.IsOpen() && da.SetVoltage(_builtinVoltage) && da.GetVoltage(out _builtinVoltageInHw) && _builtinVoltage == _builtinVoltageInHw)
-                started = true;
-            return started;
+                success = true;
+            return success;
         }
 
         /// <summary>
@@ -484,7 +484,7 @@ namespace ST1AppDeviceSettings.Models
         /// </summary>
         private bool SetDockConfig(FTDI fd)
         {
-            bool started = false;
+            bool success = false;
             FTDI.FT_XSERIES_EEPROM_STRUCTURE rs232cfg = new FTDI.FT_XSERIES_EEPROM_STRUCTURE();
             if (FT_STATUS.FT_OK == fd.OpenByLocation(_dockFtdiLocation))
             {
@@ -537,7 +537,7 @@ namespace ST1AppDeviceSettings.Models
                             myDock = DockState.ReconfigureTransition; // debounce state
                             stopwatchDock.Restart();
                             fd.CyclePort();
-                            started = true;
+                            success = true;
                         }
                         else
                             ErrorText = Translations.Translate(Translations.StringRs232ErrorIoDriver);
@@ -553,7 +553,7 @@ namespace ST1AppDeviceSettings.Models
                     fd.Close();
                 }
             }
-            return started;
+            return success;
         }
 
         private bool GetDockConfig(FTDI fd)
