@@ -237,7 +237,7 @@ namespace ST1AppDeviceSettings.Models
 		internal bool SendCommand(string command)
 		{
 			const int nMax = 4;
-			int nDay = 0;
+			int nCount = 0;
 
 			try
 			{
@@ -261,8 +261,8 @@ namespace ST1AppDeviceSettings.Models
 					else if (str.Contains("ERROR"))
 						return false;
 					System.Threading.Thread.Sleep(250);
-					nDay++;
-				} while (nDay < nMax);
+					nCount++;
+				} while (nCount < nMax);
 			}
 			catch
 			{

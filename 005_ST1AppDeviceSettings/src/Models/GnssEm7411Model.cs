@@ -240,9 +240,9 @@ namespace ST1AppDeviceSettings.Models
                     //read back
                     if (_gm.ErrorText == "")
                     {
-                        if (Em7411ReadSettings(out int ns, out bool ge, out bool ga) == true)
+                        if (Em7411ReadSettings(out int nmeaSettings, out bool glonassEnabled, out bool galileoEnabled) == true)
                         {
-                            if ((ns == _nmeaSettings_NEW) && (ge == _glonassEnabled_NEW) && (ga == _galileoEnabled_NEW))
+                            if ((nmeaSettings == _nmeaSettings_NEW) && (glonassEnabled == _glonassEnabled_NEW) && (galileoEnabled == _galileoEnabled_NEW))
                             {
                                 // A restart is flagged only when the verified request differs from
                                 // what ReadSettings last saw.
