@@ -951,7 +951,7 @@ namespace ST1AppDeviceSettings.Models
         /// </summary>
         internal bool PowerBarcode(bool powerUp)
         {
-            UInt32 x = 0;
+            UInt32 ret_len = 0;
 
             if (new IntPtr(INVALID_HANDLE_VALUE) == hExpIdDriver)
                 return false;
@@ -959,7 +959,7 @@ namespace ST1AppDeviceSettings.Models
             return Native.DeviceIoControl(hExpIdDriver, Native.SELVELIA_EXP_IOCTL_POWER_BARCODE,
                                  ref powerUp, (uint)System.Runtime.InteropServices.Marshal.SizeOf(powerUp),
                                  IntPtr.Zero, 0,
-                                 ref x, IntPtr.Zero);
+                                 ref ret_len, IntPtr.Zero);
         }
     }
 }
