@@ -612,7 +612,7 @@ namespace ST1AppDeviceSettings.Models
                     UInt32 exp_id = expDriver.GetExpansionID();
                     expDriver.CloseDriver();
 
-                    if (uint.MaxValue == exp_id)
+                    if (Native.EXPANSION_ID_INVALID == exp_id)
                         return Translations.Translate(Translations.StringNone);
 
                     uint middle_bit = exp_id >> 2;
