@@ -156,7 +156,7 @@ namespace ST1AppDeviceSettings
 
         public Visibility Rs232Visibility
         {
-            get { return Rs232View.avm.RS232page; }
+            get { return Rs232View.rvm.RS232page; }
         }
 
         /// <summary>

@@ -8,14 +8,14 @@ namespace ST1AppDeviceSettings.Views
     /// </summary>
     public partial class Rs232 : UserControl
     {
-        internal ViewModels.Rs232ViewModel avm;
+        internal ViewModels.Rs232ViewModel rvm;
 
         public Rs232(MainWindowViewModel mwvm)
         {
             InitializeComponent();
 
-            avm = new ViewModels.Rs232ViewModel(mwvm);
-            this.DataContext = avm;
+            rvm = new ViewModels.Rs232ViewModel(mwvm);
+            this.DataContext = rvm;
         }
 
         /// <summary>
@@ -24,7 +24,7 @@ namespace ST1AppDeviceSettings.Views
         /// </summary>
         public void Closing()
         {
-            avm.Closing();
+            rvm.Closing();
         }
     }
 }
