@@ -170,13 +170,13 @@ namespace ST1AppSetDefaults
 
 			do
 			{
-				uint N;
-				if (false == Native.ReadFile(hComPort, rBuffer, (uint)rBuffer.Length, out N, IntPtr.Zero))
+				uint dwBytesRead;
+				if (false == Native.ReadFile(hComPort, rBuffer, (uint)rBuffer.Length, out dwBytesRead, IntPtr.Zero))
 				{
 					return "";
 				}
 
-				if (N == 0)
+				if (dwBytesRead == 0)
 					break;  // timeout (slow response or no response at all)
 
 				// Each byte is mapped straight to a char, which assumes ASCII replies.

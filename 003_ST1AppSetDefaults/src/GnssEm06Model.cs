@@ -149,8 +149,8 @@ namespace ST1AppSetDefaults
 
 			// All five values must read successfully. If any one fails, the whole read fails and
 			// the out values stay at their zero defaults.
-			int val = GetEm06Setting(GNSSCONFIG);
-			if (-1 == val)
+			int gnssConfig = GetEm06Setting(GNSSCONFIG);
+			if (-1 == gnssConfig)
 				return false;
 
 			gpsNmeaSettings = GetEm06Setting(GPSNMEATYPE);
@@ -172,7 +172,7 @@ namespace ST1AppSetDefaults
 			// The code table maps to GLONASS/BeiDou/Galileo as on/on/on = 1, on/on/off = 2,
 			// on/off/on = 3, on/off/off = 4, off/on/on = 5, off/off/on = 6, and all off = 0. Any
 			// other value fails the read.
-			switch (val)
+			switch (gnssConfig)
 			{
 				default:
 					return false;

@@ -150,7 +150,7 @@ namespace ST1AppSetDefaults
 			int[] gnssenable = new int[2];
 			int attemptCounter = 0;
 
-			bool foundGnss = false;
+			bool foundGlonass = false;
 			bool foundGal = false;
 
 			if (hComPort == (IntPtr)INVALID_HANDLE_VALUE)
@@ -175,7 +175,7 @@ namespace ST1AppSetDefaults
 					if (str.Contains("GLONASS"))
 					{
 						gnssenable[0] = Convert.ToInt32(str.Substring(str.Length - 1, 1));
-						foundGnss = true;
+						foundGlonass = true;
 					}
 					else if (str.Contains("GAL"))
 					{
@@ -196,7 +196,7 @@ namespace ST1AppSetDefaults
 				}
 			}
 			catch (Exception ex) { _ = ex; }
-			if (!foundGnss || !foundGal)
+			if (!foundGlonass || !foundGal)
 				return null;
 
 			return gnssenable;
