@@ -89,9 +89,8 @@ namespace ST1AppDeviceSettings.ViewModels
         {
             get { return _mwvm.EcVersion; }
             // After storing the value, the Misc page visibility is recomputed, because it may
-            // depend on the EC version. The doubled semicolon is an empty statement and has no
-            // effect.
-            set { _mwvm.EcVersion = value; ; _mwvm.UpdateMiscVisibility(); }
+            // depend on the EC version.
+            set { _mwvm.EcVersion = value; _mwvm.UpdateMiscVisibility(); }
         }
         public string MotherboardVersion
         {
