@@ -196,7 +196,7 @@ namespace ST1AppDeviceSettings.ViewModels
                         {
                             FileName = Assembly.GetExecutingAssembly().Location,
                             Verb = "runas",
-                            Arguments = "-restore_all_defaults"
+                            Arguments = Models.MiscModel.RESTART_RESTORE_ALL_DEFAULTS
                         });
                         // Shutdown is queued on the dispatcher instead of called directly, so the
                         // command handler finishes before the application exits.
