@@ -526,9 +526,9 @@ namespace ST1AppDeviceSettings.Models
 
                                 // Cbus2 configuration
                                 if (0x07 == rs232cfg.Cbus2)
-                                    _dockVoltageInHw = 5400;
+                                    _dockVoltageInHw = (uint)PIN9_VOLTAGE._5V;
                                 else
-                                    _dockVoltageInHw = 12400;
+                                    _dockVoltageInHw = (uint)PIN9_VOLTAGE._12V;
                             }
                             else
                                 ErrorText = Translations.Translate(Translations.StringRs232ErrorIoDriver);
@@ -576,9 +576,9 @@ namespace ST1AppDeviceSettings.Models
 
                         // Cbus2 configuration
                         if (0x07 == rs232cfg.Cbus2)
-                            _dockVoltageInHw = 5400;
+                            _dockVoltageInHw = (uint)PIN9_VOLTAGE._5V;
                         else
-                            _dockVoltageInHw = 12400;
+                            _dockVoltageInHw = (uint)PIN9_VOLTAGE._12V;
 
                         // Resets the desired values to the hardware values, so any pending UI
                         // change for the dock is dropped.
@@ -876,7 +876,7 @@ namespace ST1AppDeviceSettings.Models
         {
             // Any value other than 12400 reads as 5 V, so an unexpected hardware value is shown as
             // 5 V.
-            get { return (_builtinVoltage != 12400) ? PIN9_VOLTAGE._5V : PIN9_VOLTAGE._12V; }
+            get { return (_builtinVoltage != (uint)PIN9_VOLTAGE._12V) ? PIN9_VOLTAGE._5V : PIN9_VOLTAGE._12V; }
             set {
                 // The enum values are millivolt numbers passed straight to the driver: 5400 or
                 // 12400.
@@ -932,7 +932,7 @@ namespace ST1AppDeviceSettings.Models
 
         internal PIN9_VOLTAGE DockPin9Voltage
         {
-            get { return (_dockVoltage != 12400) ? PIN9_VOLTAGE._5V : PIN9_VOLTAGE._12V; }
+            get { return (_dockVoltage != (uint)PIN9_VOLTAGE._12V) ? PIN9_VOLTAGE._5V : PIN9_VOLTAGE._12V; }
             set 
             {
                 _dockVoltage = (uint)((value == PIN9_VOLTAGE._12V) ? PIN9_VOLTAGE._12V : PIN9_VOLTAGE._5V);
