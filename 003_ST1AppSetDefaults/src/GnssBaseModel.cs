@@ -124,7 +124,7 @@ namespace ST1AppSetDefaults
 			{
 				uint dwBytesWritten;
 				byte[] osBuffer = Encoding.ASCII.GetBytes(ATcmd + query + LineEnding);
-				if (false == Native.WriteFile(hComPort, osBuffer, (uint)osBuffer.Length, out dwBytesWritten, IntPtr.Zero) || (long)dwBytesWritten != osBuffer.Length)
+				if (false == Native.WriteFile(hComPort, osBuffer, (uint)osBuffer.Length, out dwBytesWritten, IntPtr.Zero) || dwBytesWritten != osBuffer.Length)
 				{
 					return "";
 				}
@@ -139,7 +139,7 @@ namespace ST1AppSetDefaults
 					{
 						break; // querry returned an error, no reason to continue
 					}
-					else if ((str.Contains(var)))
+					else if (str.Contains(var))
 					{
 						reply = str;        // got what we wanted, keep it
 					}
@@ -214,7 +214,7 @@ namespace ST1AppSetDefaults
 				string s;
 				uint dwBytesWritten;
 				byte[] osBuffer = Encoding.ASCII.GetBytes(ATcmd + command + LineEnding);
-				if (false == Native.WriteFile(hComPort, osBuffer, (uint)osBuffer.Length, out dwBytesWritten, IntPtr.Zero) || (long)dwBytesWritten != osBuffer.Length)
+				if (false == Native.WriteFile(hComPort, osBuffer, (uint)osBuffer.Length, out dwBytesWritten, IntPtr.Zero) || dwBytesWritten != osBuffer.Length)
 				{
 					return false;
 				}

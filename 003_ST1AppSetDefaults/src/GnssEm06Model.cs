@@ -280,7 +280,7 @@ namespace ST1AppSetDefaults
 				// Internal Error
 				return false;
 			}
-			if (!SendCommand("+QGPSCFG=\"gnssconfig\"," + (newGnssConfig).ToString()))
+			if (!SendCommand("+QGPSCFG=\"gnssconfig\"," + newGnssConfig.ToString()))
 				return false;
 
 			return true;

@@ -160,7 +160,7 @@ namespace ST1AppSetDefaults
 			{
 				uint dwBytesWritten;
 				byte[] osBuffer = Encoding.ASCII.GetBytes(ATcmd + GNSSCONFIG + "?" + LineEnding);
-				if (false == Native.WriteFile(hComPort, osBuffer, (uint)osBuffer.Length, out dwBytesWritten, IntPtr.Zero) || (long)dwBytesWritten != osBuffer.Length)
+				if (false == Native.WriteFile(hComPort, osBuffer, (uint)osBuffer.Length, out dwBytesWritten, IntPtr.Zero) || dwBytesWritten != osBuffer.Length)
 				{
 					return null;
 				}
