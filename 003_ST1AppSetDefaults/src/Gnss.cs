@@ -150,7 +150,7 @@ namespace ST1AppSetDefaults
 				else if (ModemDescription.Contains(GnssEm7411Model.GNSS_DESCRIPTION))
 					return MODULE_TYPE.EM7411;
 			}
-			catch (Exception ex) { _ = ex; }
+			catch (Exception) { }
 			finally
 			{
 				Collection?.Dispose();

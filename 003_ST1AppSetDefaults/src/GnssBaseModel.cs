@@ -103,7 +103,7 @@ namespace ST1AppSetDefaults
 				Collection.Dispose();
 				Searcher.Dispose();
 			}
-			catch (Exception ex) { _ = ex; }
+			catch (Exception) { }
 			return ComPort;
 		}
 
@@ -150,7 +150,7 @@ namespace ST1AppSetDefaults
 					}
 				}
 			}
-			catch (Exception ex) { _ = ex; }
+			catch (Exception) { }
 			return reply;
 		}
 
@@ -236,7 +236,7 @@ namespace ST1AppSetDefaults
 					}
 				}
 			}
-			catch (Exception ex) { _ = ex; }
+			catch (Exception) { }
 			return false;
 		}
 

@@ -195,7 +195,7 @@ namespace ST1AppSetDefaults
 					}
 				}
 			}
-			catch (Exception ex) { _ = ex; }
+			catch (Exception) { }
 			if (!foundGlonass || !foundGal)
 				return null;
 
