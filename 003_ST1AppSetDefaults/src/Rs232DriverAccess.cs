@@ -21,7 +21,7 @@ namespace ST1AppSetDefaults
 
         internal bool OpenDriver()
         {
-            hRs232Driver = OpenDriver(ST1AppSetDefaults.Native.CLSID_STR_SELVELIA_IO);
+            hRs232Driver = OpenDriver(CLSID_STR_SELVELIA_IO);
             // The open flag mirrors the handle, so IsOpen turns false when opening fails.
             open = INVALID_HANDLE_VALUE != hRs232Driver;
             return open;
