@@ -411,7 +411,7 @@ namespace ST1AppDeviceSettings.Models
         /// </summary>
         public override bool AreGnssSettingsAtDefault()
         {
-            //in this case a constellation is enabled when any of its default sentences is
+            //in this case a constellation is enabled when any of its sentences is on by default
             if (((_defaultGpsMask | _defaultGlonassMask | _defaultGalileoMask) != _nmeaSettings_NEW) || 
                                 (_glonassEnabled_NEW != (_defaultGlonassMask != 0)) || (_galileoEnabled_NEW != (_defaultGalileoMask != 0)))
                 return false;

@@ -1911,7 +1911,7 @@ namespace ST1AppDeviceSettings.Models
                 }
                 catch (Exception ex)
                 {
-                    // An unreadable version is treated as out of date, as corrupt version strings are
+                    // An unreadable version is treated as out of date, like a corrupt version string
                     bUpdateNeeded = true;
                     LogMessage("Failed to read version of DefaultSettings.xml: " + ex.Message);
                 }
